@@ -89,7 +89,7 @@ public class SentenceSlotUI : MonoBehaviour
     /// <summary>
     /// 显示空状态
     /// </summary>
-    public void SetupEmpty(int index, bool isActive)
+    public void SetupEmpty(int index, bool highlight)
     {
         // Resets every piece of per-slot state so a reused slot keeps nothing from its last fill.
         // The active slot is scaled up by 5 percent as a highlight.
@@ -105,7 +105,7 @@ public class SentenceSlotUI : MonoBehaviour
 
         // 当前激活槽高亮
         _background.GetComponent<RectTransform>().localScale =
-            isActive ? Vector3.one * 1.05f : Vector3.one;
+            highlight ? Vector3.one * 1.05f : Vector3.one;
 
         // 收起提示面板并隐藏展开按钮
         if (_hintPanel != null) _hintPanel.SetActive(false);

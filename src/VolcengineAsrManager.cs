@@ -26,6 +26,7 @@ public class VolcengineAsrManager : MonoBehaviour
     [SerializeField] private string _apiKey = "";  // X-Api-Key 认证方式（与 AppKey+AccessKey 二选一）
 
     [SerializeField] private string _resourceId = "volc.seedasr.sauc.duration";
+    [SerializeField] private string _wsUrl = DEFAULT_WS_URL;
 
     private AudioClip _recordedClip;
     private CancellationTokenSource _cts;
@@ -171,7 +172,7 @@ public class VolcengineAsrManager : MonoBehaviour
                 ws.Options.SetRequestHeader("X-Api-Resource-Id", _resourceId);
                 ws.Options.SetRequestHeader("X-Api-Connect-Id", connectId);
 
-                await ws.ConnectAsync(new Uri(DEFAULT_WS_URL), _cts.Token);
+                await ws.ConnectAsync(new Uri(_wsUrl), _cts.Token);
 
                 // 1. 发送 full client request
                 byte[] initFrame = VolcengineProtocol.BuildFullClientRequestFrame(initJson);

@@ -1,11 +1,3 @@
-/// <summary>服务端返回的包类型</summary>
-public enum VolcenginePacketType
-{
-    Response,
-    Error,
-    Unknown,
-}
-
 /// <summary>服务端返回的包</summary>
 public class VolcengineServerPacket
 {

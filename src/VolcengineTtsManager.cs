@@ -56,6 +56,7 @@ public class VolcengineTtsManager : MonoBehaviour
     [Header("TTS 配置")]
     [SerializeField] private string _resourceId    = "seed-tts-2.0";
     [SerializeField] private string _speaker       = "zh_female_shuangkuaisisi_uranus_bigtts";
+    [SerializeField] private string _sseUrl        = DEFAULT_SSE_URL;
 
     // ==================== 常量 ====================
 
@@ -242,7 +243,7 @@ public class VolcengineTtsManager : MonoBehaviour
         // The request body is sent as UTF-8 to match the Content-Type header.
         byte[] bodyRaw = Encoding.UTF8.GetBytes(reqJson);
 
-        var request = new UnityWebRequest(DEFAULT_SSE_URL, "POST");
+        var request = new UnityWebRequest(_sseUrl, "POST");
         request.uploadHandler = new UploadHandlerRaw(bodyRaw);
         request.downloadHandler = new DownloadHandlerBuffer();
 
