@@ -404,7 +404,7 @@ namespace UnityEngine
 
         /// <summary>A field that the engine serializes: public or [SerializeField], not static, readonly or a delegate.</summary>
         internal static bool IsSerialized(FieldInfo f) =>
-            !f.IsStatic && !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
+            !f.IsStatic && !f.IsInitOnly && (f.Attributes & FieldAttributes.NotSerialized) == 0 && !typeof(Delegate).IsAssignableFrom(f.FieldType)
             && (f.IsPublic || f.IsDefined(typeof(SerializeField), true));
 
         /// <summary>A new instance as the engine's deserializer makes it, with or without a parameterless constructor.</summary>
