@@ -158,13 +158,14 @@ namespace UnityEngine
             return list.ToArray();
         }
 
+        // The object called on is always searched; its children only while active, unless asked.
         private static void Collect<T>(Transform t, bool includeInactive, List<T> list)
         {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
             foreach (var c in t.gameObject.components)
                 if (!c.destroyed && c is T tc) list.Add(tc);
             foreach (var child in t.children)
-                Collect(child, includeInactive, list);
+                if (includeInactive || child.gameObject.activeSelf)
+                    Collect(child, includeInactive, list);
         }
 
         public T GetComponentInParent<T>()
