@@ -54,6 +54,7 @@ public class TtsManager : MonoBehaviour, IChineseTts
 
         if (clip == null)
         {
+            Debug.LogError("[TtsManager] No audio for: " + text);
             IsSpeaking = false;
             OnPlaybackFinished?.Invoke();
             return;
@@ -86,21 +87,23 @@ public class TtsManager : MonoBehaviour, IChineseTts
 
     private static byte[] Synthesize(string text, int wordsPerMinute)
     {
-        var info = new ProcessStartInfo("espeak-ng")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-        };
-        foreach (var arg in new[] { "-v", "cmn", "-s", wordsPerMinute.ToString(), "--stdout", text })
+        string wavPath = System.IO.Path.Combine(Application.temporaryCachePath, $"tts_{Guid.NewGuid():N}.wav");
+        var info = new ProcessStartInfo("espeak-ng") { RedirectStandardError = true, UseShellExecute = false };
+        foreach (var arg in new[] { "-v", "cmn", "-s", wordsPerMinute.ToString(), "-w", wavPath, text })
             info.ArgumentList.Add(arg);
-        using var process = Process.Start(info);
-        using var wav = new System.IO.MemoryStream();
-        process.StandardOutput.BaseStream.CopyTo(wav);
-        process.WaitForExit();
-        if (process.ExitCode != 0)
-            throw new Exception("espeak-ng exited with " + process.ExitCode + ": " + process.StandardError.ReadToEnd());
-        return wav.ToArray();
+        try
+        {
+            using var process = Process.Start(info);
+            string error = process.StandardError.ReadToEnd();
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+                throw new Exception("espeak-ng exited with " + process.ExitCode + ": " + error);
+            return System.IO.File.ReadAllBytes(wavPath);
+        }
+        finally
+        {
+            try { System.IO.File.Delete(wavPath); } catch { }
+        }
     }
 
     private static AudioClip WavToClip(byte[] wav)

@@ -110,6 +110,11 @@ namespace StandInServices
                 await SseFrame(ctx, 45000010, "load grant: requested grant not found", null);
                 return;
             }
+            if (!HasHeader(ctx, "X-Api-Resource-Id"))
+            {
+                await SseFrame(ctx, 45000030, "requested resource not granted", null);
+                return;
+            }
             if (string.IsNullOrWhiteSpace(text))
             {
                 await SseFrame(ctx, 40402003, "text is empty", null);
