@@ -26,7 +26,6 @@ public abstract class GameTest : IDisposable
 
     public virtual void Dispose()
     {
-        foreach (var e in EngineHost.Errors) System.IO.File.AppendAllText("/tmp/test-errors.log", GetType().Name + ": " + e + "\n");
         EngineHost.Reset();
         try { Directory.Delete(DataPath, true); } catch (IOException) { }
     }
