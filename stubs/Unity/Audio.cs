@@ -5,7 +5,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM, XMA, VAG, AUDIOQUEUE }
+    public enum AudioType { UNKNOWN, MPEG, WAV }
 
     public sealed class AudioClip : Object
     {
@@ -50,15 +50,11 @@ namespace UnityEngine
     {
         [SerializeField] internal AudioClip clipValue;
         [SerializeField] internal float pitchValue = 1f;
-        [SerializeField] internal float volumeValue = 1f;
-        [SerializeField] internal bool loopFlag;
         [SerializeField] internal bool playOnAwakeFlag = true;
         private float _startTime = -1f;
 
         public AudioClip clip { get => clipValue; set => clipValue = value; }
         public float pitch { get => pitchValue; set => pitchValue = value; }
-        public float volume { get => volumeValue; set => volumeValue = value; }
-        public bool loop { get => loopFlag; set => loopFlag = value; }
         public bool playOnAwake { get => playOnAwakeFlag; set => playOnAwakeFlag = value; }
 
         public void Play() { _startTime = clip != null ? Time.time : -1f; }
@@ -68,7 +64,7 @@ namespace UnityEngine
         public float time => _startTime < 0 ? 0 : (Time.time - _startTime) * Math.Abs(pitch);
 
         public bool isPlaying =>
-            _startTime >= 0 && clip != null && isActiveAndEnabled && pitch != 0 && (loop || time < clip.length);
+            _startTime >= 0 && clip != null && isActiveAndEnabled && pitch != 0 && time < clip.length;
     }
 
     public static class AudioListener

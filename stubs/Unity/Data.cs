@@ -39,8 +39,6 @@ namespace UnityEngine
         internal static void Reload() => _values = null;
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
-        public static void DeleteAll() => Values.Clear();
 
         public static void SetString(string key, string value) => Values[key] = JsonSerializer.SerializeToElement(value ?? "");
         public static void SetInt(string key, int value) => Values[key] = JsonSerializer.SerializeToElement(value);

@@ -14,8 +14,6 @@ namespace UnityEngine
     {
         private Action<AsyncOperation> _completed;
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
 
         public event Action<AsyncOperation> completed
         {
@@ -38,7 +36,6 @@ namespace UnityEngine.Networking
     public class UploadHandler : IDisposable
     {
         internal byte[] payload;
-        public byte[] data => payload;
         public void Dispose() { }
     }
 
@@ -63,7 +60,6 @@ namespace UnityEngine.Networking
         private readonly AudioType _type;
         internal AudioClip clip;
         public DownloadHandlerAudioClip(string uri, AudioType audioType) { _type = audioType; }
-        public AudioClip audioClip => clip;
 
         internal override void Receive(byte[] received)
         {

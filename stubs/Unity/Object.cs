@@ -26,12 +26,10 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
 
         public static void Destroy(Object obj) => World.Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) => World.Destroy(obj, t);
-        public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -39,9 +37,7 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.persistent = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)World.Instantiate(original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Instantiate(original, parent);
 
         public static T FindObjectOfType<T>() where T : Object
         {
@@ -78,8 +74,6 @@ namespace UnityEngine
         public Transform transform => _transform;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -139,11 +133,9 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -208,7 +200,6 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => World.CancelInvoke(this, methodName);
         public void CancelInvoke() => World.CancelInvoke(this, null);
         public bool IsInvoking(string methodName) => World.IsInvoking(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -217,13 +208,8 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         [SerializeField] internal Vector3 localPos;
         [SerializeField] internal Vector3 localScl = Vector3.one;
-        [SerializeField] internal Quaternion localRot = Quaternion.identity;
 
-        public Transform parent
-        {
-            get => parentTransform;
-            set => SetParent(value);
-        }
+        public Transform parent => parentTransform;
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -240,7 +226,6 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
 
         public void SetAsLastSibling()
         {
@@ -280,8 +265,6 @@ namespace UnityEngine
 
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Quaternion localRotation { get => localRot; set => localRot = value; }
-        public Quaternion rotation { get => localRot; set => localRot = value; }
 
         public Vector3 lossyScale => parentTransform == null ? localScl : Vector3.Scale(parentTransform.lossyScale, localScl);
 
@@ -335,8 +318,6 @@ namespace UnityEngine
             set => size = value;
         }
 
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
         public Rect rect

@@ -9,10 +9,7 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool IsValid() => name != null;
     }
-
-    public enum LoadSceneMode { Single, Additive }
 
     public static class SceneManager
     {
@@ -24,7 +21,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>Loads at the end of the current frame.</summary>
         public static void LoadScene(string sceneName) => pending.Add((sceneName, null));
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadScene(sceneName);
 
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {

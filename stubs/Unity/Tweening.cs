@@ -8,19 +8,17 @@ namespace DG.Tweening
 {
     public delegate void TweenCallback();
 
-    public enum Ease { Unset, Linear, InQuad, OutQuad, InOutQuad, OutBack, InBack, OutCubic, InOutSine }
+    public enum Ease { Linear, OutQuad, OutBack }
 
     public abstract class Tween
     {
         internal float duration;
         internal float elapsed;
-        internal bool started, finished, killed, nested;
+        internal bool started, finished, nested;
         internal Ease ease = Ease.OutQuad;
         internal TweenCallback onComplete;
         internal UnityEngine.Object target;
 
-        public bool IsActive() => !killed && !finished;
-        public void Kill() { killed = true; }
 
         /// <summary>Advances by dt; returns the time left over once the tween has ended.</summary>
         internal float Advance(float dt)
@@ -43,14 +41,9 @@ namespace DG.Tweening
             switch (ease)
             {
                 case Ease.Linear: return t;
-                case Ease.InQuad: return t * t;
-                case Ease.InOutQuad: return t < 0.5f ? 2 * t * t : 1 - (float)Math.Pow(-2 * t + 2, 2) / 2;
                 case Ease.OutBack:
                     const float c1 = 1.70158f, c3 = c1 + 1;
                     return 1 + c3 * (float)Math.Pow(t - 1, 3) + c1 * (float)Math.Pow(t - 1, 2);
-                case Ease.InBack: return 2.70158f * t * t * t - 1.70158f * t * t;
-                case Ease.OutCubic: return 1 - (float)Math.Pow(1 - t, 3);
-                case Ease.InOutSine: return -((float)Math.Cos(Math.PI * t) - 1) / 2;
                 default: return 1 - (1 - t) * (1 - t);
             }
         }
@@ -87,7 +80,7 @@ namespace DG.Tweening
                 if (item is TweenCallback cb) { cb(); _index++; continue; }
                 if (item is Tween tween)
                 {
-                    if (tween.killed || tween.target is UnityEngine.Object o && o == null) { _index++; continue; }
+                    if (tween.target is UnityEngine.Object o && o == null) { _index++; continue; }
                     dt = tween.Advance(dt);
                     if (dt < 0) return -1f;
                     _index++;
@@ -125,7 +118,7 @@ namespace DG.Tweening
         {
             foreach (var t in Active.ToArray())
             {
-                if (t.killed || t.finished || t.nested || t.target is UnityEngine.Object o && o == null) { Active.Remove(t); continue; }
+                if (t.finished || t.nested || t.target is UnityEngine.Object o && o == null) { Active.Remove(t); continue; }
                 if (t is Sequence s) s.Step(dt); else t.Advance(dt);
                 if (t.finished) Active.Remove(t);
             }

@@ -12,20 +12,17 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0, 0);
-        public static Vector2 one => new Vector2(1, 1);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator *(float d, Vector2 a) => a * d;
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).magnitude < 1e-5f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * t;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public bool Equals(Vector2 other) => this == other;
         public override bool Equals(object obj) => obj is Vector2 v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -44,7 +41,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
-        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -56,13 +52,6 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Quaternion
-    {
-        public float x, y, z, w;
-        public static Quaternion identity => new Quaternion { w = 1 };
-    }
-
-    [Serializable]
     public struct Color : IEquatable<Color>
     {
         public float r, g, b, a;
@@ -70,7 +59,6 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1);
         public static Color black => new Color(0, 0, 0);
         public static Color red => new Color(1, 0, 0);
-        public static Color green => new Color(0, 1, 0);
         public static Color blue => new Color(0, 0, 1);
         public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
@@ -89,18 +77,11 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Vector2 center => new Vector2(x + width / 2, y + height / 2);
         public Vector2 size => new Vector2(width, height);
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x <= xMax && p.y >= yMin && p.y <= yMax;
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
@@ -110,12 +91,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Abs(float v) => Math.Abs(v);
         public static float Sin(float v) => (float)Math.Sin(v);
-        public static float Cos(float v) => (float)Math.Cos(v);
-        public static float Sqrt(float v) => (float)Math.Sqrt(v);
-        public static float Round(float v) => (float)Math.Round(v);
         public static int RoundToInt(float v) => (int)Math.Round(v);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-5f;
     }
 
     public static class Random
@@ -123,8 +99,6 @@ namespace UnityEngine
         private static System.Random _random = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
         public static float Range(float min, float max) => min + (float)_random.NextDouble() * (max - min);
-        public static float value => (float)_random.NextDouble();
-        public static void InitState(int seed) => _random = new System.Random(seed);
     }
 
     /// <summary>Game time advances one fixed step per frame.</summary>
@@ -134,11 +108,7 @@ namespace UnityEngine
         internal static float step = 1f / 60f;
         public static float time => (float)(frames * (double)step);
         public static float deltaTime => step;
-        public static float unscaledDeltaTime => step;
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
         public static int frameCount => frames;
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Application
@@ -147,7 +117,6 @@ namespace UnityEngine
         public static string persistentDataPath { get; internal set; } =
             System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ChineseLearning");
         public static string temporaryCachePath => System.IO.Path.GetTempPath();
-        public static bool isEditor => false;
     }
 
     public static class QualitySettings
@@ -167,7 +136,6 @@ namespace UnityEngine
         internal static bool pressed;
         public static Vector3 mousePosition { get; internal set; }
         public static bool GetMouseButtonDown(int button) => button == 0 && pressed;
-        public static bool GetMouseButton(int button) => button == 0 && pressed;
         internal static void EndFrame() => pressed = false;
     }
 
@@ -194,8 +162,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public class Texture2D : Object { }
-
     /// <summary>A blank placeholder image: the stand-in draws nothing.</summary>
     public class Sprite : Object
     {
@@ -204,7 +170,7 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0, 0, 100, 100);
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -238,6 +204,6 @@ namespace UnityEngine
         public int order { get; set; }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 }

@@ -48,7 +48,6 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     public abstract class UnityEventBase { }
 
@@ -60,16 +59,6 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => _listeners.Remove(call);
         public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke() { foreach (var l in _listeners.ToArray()) l(); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-        public void RemoveAllListeners() => _listeners.Clear();
-        public void Invoke(T0 arg) { foreach (var l in _listeners.ToArray()) l(arg); }
     }
 }
 
@@ -93,9 +82,7 @@ namespace UnityEngine.EventSystems
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 pressPosition { get; set; }
         public Camera pressEventCamera { get; set; }
-        public Camera enterEventCamera { get; set; }
         public GameObject pointerPress { get; set; }
     }
 
@@ -156,7 +143,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => colorValue; set => colorValue = value; }
         public bool raycastTarget { get => raycastTargetFlag; set => raycastTargetFlag = value; }
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetAllDirty() { }
         public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) => true;
     }
@@ -165,14 +151,10 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         [SerializeField] internal Sprite spriteValue;
         [SerializeField] internal bool preserve;
-        [SerializeField] internal float fill = 1f;
         public Sprite sprite { get => spriteValue; set => spriteValue = value; }
         public bool preserveAspect { get => preserve; set => preserve = value; }
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        public Type type { get; set; }
 
         public void SetNativeSize()
         {
@@ -216,7 +198,6 @@ namespace UnityEngine.UI
     }
 
     public sealed class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public sealed class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public sealed class ContentSizeFitter : UIBehaviour
     {
@@ -231,7 +212,7 @@ namespace TMPro
     using UnityEngine;
     using UnityEngine.UI;
 
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline }
+    public enum TextAlignmentOptions { TopLeft, Center }
 
     public class TMP_FontAsset : Object { }
 
@@ -248,7 +229,6 @@ namespace TMPro
 
         /// <summary>A plain estimate: every character is as wide as 0.6 of the font size.</summary>
         public float preferredWidth => text.Length * fontSize * 0.6f;
-        public float preferredHeight => fontSize * 1.2f;
         public void ForceMeshUpdate() { }
     }
 

@@ -29,16 +29,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
     internal sealed class EngineSynchronizationContext : SynchronizationContext
     {
         private readonly ConcurrentQueue<(SendOrPostCallback, object)> _queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
@@ -229,7 +219,7 @@ namespace UnityEngine
                     continue;
                 }
                 var current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction)) { co.stack.Push(nested); continue; }
+                if (current is IEnumerator nested) { co.stack.Push(nested); continue; }
                 co.wait = current;
                 co.waitFrame = Time.frameCount;
                 if (current is WaitForSeconds w) co.waitUntil = Time.time + w.seconds;
@@ -246,7 +236,6 @@ namespace UnityEngine
                 case WaitForSeconds _: return Time.time >= co.waitUntil - 1e-4f;
                 case Coroutine other: return other.done;
                 case AsyncOperation op: return op.isDone;
-                case CustomYieldInstruction y: return !y.keepWaiting;
                 default: return true;
             }
         }
@@ -380,7 +369,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject src, Dictionary<object, object> map, List<(object, object)> pairs)
         {
-            var dst = new GameObject(src.name) { activeSelfFlag = src.activeSelfFlag, tag = src.tag };
+            var dst = new GameObject(src.name) { activeSelfFlag = src.activeSelfFlag };
             map[src] = dst;
             map[src.transform] = dst.transform;
             pairs.Add((src.transform, dst.transform));
