@@ -11,9 +11,7 @@ public class ChatTests : GameTest
     {
         UseServices(keys);
         ReviewScenes.Register();
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(ReviewScenes.Chat);
-        EngineHost.RunFrame();
+        OpenScene(ReviewScenes.Chat);
     }
 
     private static TMP_InputField Input(string name) => Obj(C + "/" + name).GetComponent<TMP_InputField>();

@@ -41,6 +41,14 @@ public abstract class GameTest : IDisposable
         };
     }
 
+    /// <summary>Builds the GameManager object, as the map does, then loads the scene and runs its first frame.</summary>
+    protected static void OpenScene(string name)
+    {
+        EngineHost.Build(() => GameScenes.BuildGameManager());
+        EngineHost.LoadScene(name);
+        EngineHost.RunFrame();
+    }
+
     /// <summary>Logs in with a nickname and waits for the map.</summary>
     protected static void LogIn(string nickname)
     {

@@ -17,9 +17,8 @@ public class Level1Tests : GameTest
         Register(
             Step("我是学生", null, new[] { Wo, Shi, Xue }, Word("你", "nǐ"), Word("我", "wǒ")),
             Step("他很高", "他在前面，再试试！", new[] { Word("他", "tā"), Word("很", "hěn"), Word("高", "gāo") }, Word("矮", "ǎi")));
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(Name);
-        EngineHost.RunFrames(2);
+        OpenScene(Name);
+        EngineHost.RunFrame();
     }
 
     private static WordCardUI Card(string character) =>

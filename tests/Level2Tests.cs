@@ -13,9 +13,7 @@ public class Level2Tests : GameTest
     private void Open()
     {
         Level2Scene.Register();
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(Level2Scene.Name);
-        EngineHost.RunFrame();
+        OpenScene(Level2Scene.Name);
     }
 
     private static Transform[] Choices() => Obj(Line + "/Choices").transform.Cast<Transform>().ToArray();

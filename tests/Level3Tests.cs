@@ -16,9 +16,7 @@ public class Level3Tests : GameTest
     {
         UseServices(keys);
         Level3Scene.Register();
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(Level3Scene.Name);
-        EngineHost.RunFrame();
+        OpenScene(Level3Scene.Name);
     }
 
     /// <summary>The key NPC's greeting, through to the recorder.</summary>

@@ -10,9 +10,7 @@ public class ReviewTests : GameTest
     {
         UseServices();
         ReviewScenes.Register();
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(ReviewScenes.Vocabulary);
-        EngineHost.RunFrame();
+        OpenScene(ReviewScenes.Vocabulary);
     }
 
     private static Transform[] Cards() => Obj(V + "/Cards").transform.Cast<Transform>().ToArray();

@@ -20,9 +20,8 @@ public class SpeechTests : GameTest
     private void OpenSolvedStep(WordOption first = null)
     {
         Register(Step("我是学生", null, new[] { first ?? Word("我", "wǒ"), Word("是", "shì"), Word("学生", "xué sheng") }));
-        EngineHost.Build(() => GameScenes.BuildGameManager());
-        EngineHost.LoadScene(Name);
-        EngineHost.RunFrames(2);
+        OpenScene(Name);
+        EngineHost.RunFrame();
         Obj("GuideCanvas").SetActive(false);
         foreach (var c in new[] { "我", "是", "学生" })
             EngineHost.Click(Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().First(w => w.Character == c)
