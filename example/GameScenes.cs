@@ -45,7 +45,6 @@ public static class GameScenes
         new GameObject("TtsManager", typeof(TtsManager)).transform.SetParent(go.transform, false);
         new GameObject("VolcengineAsrManager", typeof(VolcengineAsrManager)).transform.SetParent(go.transform, false);
         ConfigureServices?.Invoke(go);
-        // Added last, so that its Awake finds the services already in place.
         go.AddComponent<GameManager>();
         return go;
     }

@@ -139,13 +139,13 @@ namespace UnityEngine
         internal static void EndFrame() => pressed = false;
     }
 
+    /// <summary>Logs go to standard error; errors and exceptions are also kept for the host.</summary>
     public static class Debug
     {
         internal static readonly List<string> errors = new List<string>();
-        public static bool echoLogs { get; set; }
 
-        public static void Log(object message) { if (echoLogs) Console.Error.WriteLine(message); }
-        public static void LogWarning(object message) { if (echoLogs) Console.Error.WriteLine("Warning: " + message); }
+        public static void Log(object message) => Console.Error.WriteLine(message);
+        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
 
         public static void LogError(object message)
         {
