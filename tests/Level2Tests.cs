@@ -128,7 +128,13 @@ public class Level2Tests : GameTest
         Choose("lower", "short-skirt", "红色");
         Assert.Equal(Color.white, LabelColor);
 
+        var card = Obj(Panel + "/PreviewCard").transform;
+        Vector3 rest = card.localPosition;
         Click(Panel + "/VerifyButton");
+        EngineHost.RunFrames(3);
+        Assert.NotEqual(rest, card.localPosition);
+        EngineHost.RunFor(0.5f);
+        Assert.Equal(rest, card.localPosition);
         Assert.False(Obj(C + "/DressUp").GetComponent<DressUpController>().IsComplete);
         Sprite Mark(string cat, string key) => Style(cat, key).transform.Find("SelectButton").GetComponent<Image>().sprite;
         Assert.Same(Level2Scene.Wrong, Mark("upper", "shirt"));
@@ -153,6 +159,9 @@ public class Level2Tests : GameTest
         Open();
         FinishDialogue();
         const string Clue = Panel + "/Clue";
+        Choose("hair", "short-curly", "蓝色");
+        EngineHost.RunUntil(() => Server.State.TtsRequests.Any(r => r.Text == "短卷发") && Server.State.TtsRequests.Any(r => r.Text == "蓝色"));
+        Assert.Equal(Color.blue, Layer("hair").color);
 
         Click(Clue + "/ClueSpeedButton");
         Assert.Equal("x2", Text(Clue + "/ClueSpeedButton/Label"));

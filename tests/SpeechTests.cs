@@ -93,6 +93,7 @@ public class SpeechTests : GameTest
         SpeakSentenceAndWait();
         Assert.Equal(new[] { "started:False:True", "finished" }, _events);
         Assert.Equal(requests, Server.State.TtsRequests.Count);
+        Assert.Equal(SpokenSeconds("我是学生", 0), DeviceSource.clip.length, 2);
 
         var cloud = GameManager.Instance.GetComponent<VolcengineTtsManager>().Set("_apiKey", "tts-key", "_resourceId", "");
         string error = null;
