@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -28,8 +30,6 @@ public class ChatTests : GameTest
         Open();
         Assert.Equal("就绪", Text(C + "/StatusText"));
         Send("  你好  ");
-        Assert.Equal("请求中...", Text(C + "/StatusText"));
-        Assert.False(Obj(C + "/SendButton").GetComponent<UnityEngine.UI.Button>().interactable);
         EngineHost.RunUntil(() => Text(C + "/StatusText") == "完成");
 
         var history = SceneKit.Plain(Text(C + "/HistoryText")).Split('\n');
@@ -59,14 +59,25 @@ public class ChatTests : GameTest
     }
 
     [Fact]
-    public void CancelEndsTheReplyOnItsWayAsAnError()
+    public void BusyWhileTheReplyIsOnItsWayAndCancelEndsItAsAnError()
     {
         Open();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        GameManager.Instance.DeepSeek.Set("_apiUrl", $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/v1/chat/completions");
         Send("你好");
-        Click(C + "/CancelButton");
-        Assert.Contains("已取消", Text(C + "/LogText"));
+        using (listener.AcceptTcpClient())
+        {
+            EngineHost.RunFrames(3);
+            Assert.Equal("请求中...", Text(C + "/StatusText"));
+            Assert.False(Obj(C + "/SendButton").GetComponent<UnityEngine.UI.Button>().interactable);
+            Click(C + "/CancelButton");
+            Assert.Contains("已取消", Text(C + "/LogText"));
+        }
+        listener.Stop();
         EngineHost.RunUntil(() => Text(C + "/StatusText") == "错误");
         Assert.DoesNotContain("[DeepSeek]", Text(C + "/HistoryText"));
+        Assert.True(Obj(C + "/SendButton").GetComponent<UnityEngine.UI.Button>().interactable);
     }
 
     [Fact]
