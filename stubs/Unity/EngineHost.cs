@@ -130,7 +130,6 @@ namespace UnityEngine
                     var handler = t.gameObject.components.OfType<IPointerClickHandler>()
                         .FirstOrDefault(h => !(h is Behaviour b) || b.enabled);
                     if (handler == null) continue;
-                    data.pointerPress = t.gameObject;
                     handler.OnPointerClick(data);
                     break;
                 }

@@ -198,8 +198,6 @@ namespace UnityEngine
         public void StopAllCoroutines() => World.StopCoroutines(this);
         public void Invoke(string methodName, float time) => World.Invoke(this, methodName, time);
         public void CancelInvoke(string methodName) => World.CancelInvoke(this, methodName);
-        public void CancelInvoke() => World.CancelInvoke(this, null);
-        public bool IsInvoking(string methodName) => World.IsInvoking(this, methodName);
     }
 
     public class Transform : Component, IEnumerable
@@ -318,7 +316,6 @@ namespace UnityEngine
             set => size = value;
         }
 
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
         public Rect rect
         {

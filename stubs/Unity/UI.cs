@@ -11,10 +11,8 @@ namespace UnityEngine
     {
         [SerializeField] internal RenderMode mode = RenderMode.ScreenSpaceOverlay;
         [SerializeField] internal int order;
-        [SerializeField] internal bool overrideSortingFlag;
         public RenderMode renderMode { get => mode; set => mode = value; }
         public int sortingOrder { get => order; set => order = value; }
-        public bool overrideSorting { get => overrideSortingFlag; set => overrideSortingFlag = value; }
         public Camera worldCamera { get; set; }
         public static void ForceUpdateCanvases() { }
     }
@@ -83,7 +81,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
         public Camera pressEventCamera { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     public struct RaycastResult
@@ -114,7 +111,7 @@ namespace UnityEngine.EventSystems
             var go = t.gameObject;
             if (!go.activeInHierarchy) return;
             var canvas = go.GetComponent<Canvas>();
-            if (canvas != null && (t.parent == null || canvas.overrideSorting)) order = canvas.sortingOrder;
+            if (canvas != null && t.parent == null) order = canvas.sortingOrder;
             var group = go.GetComponent<CanvasGroup>();
             if (group != null && group.enabled && !group.blocksRaycasts) blocked = true;
             index++;
