@@ -83,6 +83,9 @@ namespace StandInServices
         public static WebApplication Create(string[] args, ServiceState state)
         {
             var builder = WebApplication.CreateBuilder(args);
+            string urls = builder.Configuration["urls"] ?? "";
+            if (urls.Split(';').Any(u => !u.Contains("://127.0.0.1:") && !u.Contains("://localhost:")))
+                throw new ArgumentException("The stand-in listens on 127.0.0.1 only: " + urls);
             builder.Logging.ClearProviders();
             var app = builder.Build();
             app.UseWebSockets();
