@@ -26,7 +26,7 @@ namespace UnityEngine
         }
 
         /// <summary>Makes the calling thread the main thread, with the engine's SynchronizationContext.</summary>
-        public static IDisposable Enter() => new ContextScope();
+        private static IDisposable Enter() => new ContextScope();
 
         /// <summary>Errors and exceptions the game logged.</summary>
         public static IReadOnlyList<string> Errors { get { lock (Debug.errors) return Debug.errors.ToArray(); } }
