@@ -118,7 +118,7 @@ public class ServiceClientTests : GameTest
         Assert.False(asr.IsRecording);
         Assert.False(Microphone.IsRecording(null));
 
-        asr.StopRecordingAndRecognize();
+        EngineHost.Run(asr.StopRecordingAndRecognize);
         EngineHost.RunFor(1f);
         Assert.Equal(0, events);
         Assert.False(asr.IsProcessing);

@@ -110,7 +110,7 @@ public class SpeechTests : GameTest
         EngineHost.Build(() => new GameObject("GameManager").AddComponent<GameManager>());
         int finished = 0;
         GameManager.Instance.Tts.OnPlaybackFinished += () => finished++;
-        GameManager.Instance.Tts.Speak("你好");
+        EngineHost.Run(() => GameManager.Instance.Tts.Speak("你好"));
         Assert.Equal(1, finished);
 
         UseServices();
@@ -118,7 +118,7 @@ public class SpeechTests : GameTest
         EngineHost.Build(() => GameScenes.BuildGameManager());
         int requests = Server.State.TtsRequests.Count;
         GameManager.Instance.Tts.OnPlaybackFinished += () => finished++;
-        GameManager.Instance.Tts.Speak("   ");
+        EngineHost.Run(() => GameManager.Instance.Tts.Speak("   "));
         EngineHost.RunFor(0.5f);
         Assert.Equal(2, finished);
         Assert.Equal(requests, Server.State.TtsRequests.Count);
@@ -146,12 +146,12 @@ public class SpeechTests : GameTest
         string error = null;
         cloud.OnAudioReady += c => clip = c;
         cloud.OnError += e => error = e;
-        GameManager.Instance.Tts.Speak("学生");
+        EngineHost.Run(() => GameManager.Instance.Tts.Speak("学生"));
         EngineHost.RunUntil(() => clip != null);
         Assert.InRange(clip.length, SpokenSeconds("学生", 0) - 0.05f, SpokenSeconds("学生", 0) + 0.15f);
 
         cloud.Set("_sseUrl", "file://" + failing);
-        GameManager.Instance.Tts.Speak("学生");
+        EngineHost.Run(() => GameManager.Instance.Tts.Speak("学生"));
         EngineHost.RunUntil(() => error != null);
         Assert.Equal("语音合成失败: code=45000000 quota exceeded", error);
     }
@@ -166,9 +166,9 @@ public class SpeechTests : GameTest
         GameManager.Instance.Tts.OnAudioStarted += () => started = true;
         int requests = Server.State.TtsRequests.Count;
 
-        GameManager.Instance.Tts.Speak("我们一起学习中文");
+        EngineHost.Run(() => GameManager.Instance.Tts.Speak("我们一起学习中文"));
         Assert.True(cloud.IsSpeaking);
-        GameManager.Instance.Tts.Stop();
+        EngineHost.Run(() => GameManager.Instance.Tts.Stop());
         EngineHost.RunUntil(() => Server.State.TtsRequests.Count > requests);
         var until = DateTime.UtcNow.AddSeconds(2);
         EngineHost.RunUntil(() => DateTime.UtcNow > until);

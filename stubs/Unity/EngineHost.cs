@@ -105,6 +105,12 @@ namespace UnityEngine
                 }
         }
 
+        /// <summary>Runs game code on the main thread, as a script would call it.</summary>
+        public static void Run(Action action)
+        {
+            using (Enter()) action();
+        }
+
         /// <summary>Starts an async call on the main thread and runs frames until it ends.</summary>
         public static T Wait<T>(Func<Task<T>> start)
         {

@@ -125,6 +125,8 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
+            if (System.Threading.Thread.CurrentThread != World.mainThread)
+                throw new InvalidOperationException("SendWebRequest can only be called from the main thread.");
             var op = new UnityWebRequestAsyncOperation();
             var task = Task.Run(SendAsync);
             World.pollers.Add(() =>
