@@ -62,12 +62,7 @@ namespace DG.Tweening
         private readonly List<object> _items = new List<object>();
         private int _index;
 
-        internal void Add(object item)
-        {
-            _items.Add(item);
-            if (item is Tween t) duration += t.duration;
-            else if (item is float f) duration += f;
-        }
+        internal void Add(object item) => _items.Add(item);
 
         internal override void Apply(float t) { }
 
