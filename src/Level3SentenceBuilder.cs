@@ -170,6 +170,8 @@ public class Level3SentenceBuilder : MonoBehaviour
         _template = template;
         _speaker = speaker;
         _checkCount = 0;
+        if (_speakButton != null) _speakButton.gameObject.SetActive(true);
+        if (_speedButton != null) _speedButton.gameObject.SetActive(true);
 
         if (_questionTitle != null)
             _questionTitle.text = title;
@@ -459,6 +461,7 @@ public class Level3SentenceBuilder : MonoBehaviour
             _modeSwitchButton.interactable = true;
             if (_modeSwitchLabel != null) _modeSwitchLabel.color = _modeSwitchLabelOriginalColor;
         }
+        ResetVoiceUI();
         // The panel confirm is the only place a correct voice result from ShowVoiceFeedback
         // advances. It fills the sentence and invokes OnNext, then OnCorrect.
         if (_pendingIsCorrect)
@@ -469,7 +472,6 @@ public class Level3SentenceBuilder : MonoBehaviour
         }
         else
         {
-            ResetVoiceUI();
             FinishVerify(false);
         }
     }
@@ -933,6 +935,7 @@ public class Level3SentenceBuilder : MonoBehaviour
             };
             if (!string.IsNullOrEmpty(error))
                 msg += "\n(" + error + ")";
+            _pendingIsCorrect = false;
             _feedbackPanel.Show(msg);
         }
     }

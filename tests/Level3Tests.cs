@@ -90,6 +90,7 @@ public class Level3Tests : GameTest
         Assert.Contains(Server.State.TtsRequests, r => r.Text == "她穿蓝色的衬衫。" && r.Speaker == "zh_male_grandpa");
         Click(B + "/VerifyButton");
         Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
+        Assert.True(Active(B + "/SentenceSpeakPanel/SpeakButton") && Active(B + "/SentenceSpeakPanel/SpeedButton"));
 
         Pick("长", "黑");
         CheckRight();
@@ -123,6 +124,18 @@ public class Level3Tests : GameTest
         Assert.StartsWith("你朗读的句子：\n她穿蓝色的衬衫。\n\nGreat!", Text(Feedback));
         Confirm();
         Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
+
+        // Silence after a pass is not a pass: the step stays.
+        Record(new float[16000]);
+        Assert.StartsWith("Recognition failed.", Text(Feedback));
+        Confirm();
+        Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
+
+        Server.State.Transcript = "她的头发又长又黑。";
+        Record(Recording("她的头发又长又黑"));
+        Assert.StartsWith("你朗读的句子：\n她的头发又长又黑。\n\nGreat!", Text(Feedback));
+        Confirm();
+        Assert.Equal("对，就是她！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
     }
 
     [Fact]
