@@ -4,8 +4,9 @@ using UnityEngine.EventSystems;
 
 /// <summary>
 /// Runs a sequence of dialogue lines through its DialogueLineView: a line with choices waits for
-/// the learner's choice (OnChoice, to which the level answers Advance), a line without choices
-/// moves on when the learner clicks the panel, and advancing past the last line raises OnComplete.
+/// the learner's choice, keeps the chosen reply on screen and raises OnChoice (to which the level
+/// answers Advance) when the learner clicks the panel; a line without choices moves on at that
+/// click, and advancing past the last line raises OnComplete.
 /// </summary>
 public class DialoguePanel : MonoBehaviour, IPointerClickHandler
 {
@@ -17,11 +18,12 @@ public class DialoguePanel : MonoBehaviour, IPointerClickHandler
 
     private DialogueLine[] _lines;
     private int _index;
+    private DialogueChoice _chosen;
 
     private void Awake()
     {
         if (_lineView != null)
-            _lineView.OnChoiceSelected += choice => OnChoice?.Invoke(choice, _index);
+            _lineView.OnChoiceSelected += choice => _chosen = choice;
     }
 
     public void StartDialogue(DialogueLine[] lines)
@@ -29,6 +31,7 @@ public class DialoguePanel : MonoBehaviour, IPointerClickHandler
         gameObject.SetActive(true);
         _lines = lines;
         _index = -1;
+        _chosen = null;
         Advance();
     }
 
@@ -55,7 +58,13 @@ public class DialoguePanel : MonoBehaviour, IPointerClickHandler
     {
         if (_lines == null) return;
         var choices = _lines[_index].choices;
-        if (choices == null || choices.Length == 0)
+        if (_chosen != null)
+        {
+            var chosen = _chosen;
+            _chosen = null;
+            OnChoice?.Invoke(chosen, _index);
+        }
+        else if (choices == null || choices.Length == 0)
             Advance();
     }
 }

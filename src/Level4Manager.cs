@@ -244,9 +244,8 @@ public class Level4Manager : MonoBehaviour
         if (_dialoguePanel != null && npc.dialogueLines != null && npc.dialogueLines.Length > 0)
         {
             _dialoguePanel.gameObject.SetActive(true);
-            // Handlers are added on every click and removed only when the dialogue completes, so
-            // each dialogue must finish before another NPC is clicked or the handlers stack and
-            // fire more than once.
+            _dialoguePanel.OnChoice   -= HandleDialogueChoice;
+            _dialoguePanel.OnComplete -= HandleNpcDialogueComplete;
             _dialoguePanel.OnChoice   += HandleDialogueChoice;
             _dialoguePanel.OnComplete += HandleNpcDialogueComplete;
             _dialoguePanel.StartDialogue(npc.dialogueLines);
@@ -305,8 +304,6 @@ public class Level4Manager : MonoBehaviour
 
     private void OnSquareBack()
     {
-        // Hiding the panel here does not unsubscribe the dialogue handlers; they are removed only
-        // in HandleNpcDialogueComplete.
         if (_dialoguePanel != null) _dialoguePanel.Hide();
         ShowView(View.ForkRoad);
     }

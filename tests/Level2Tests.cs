@@ -12,6 +12,7 @@ public class Level2Tests : GameTest
 
     private void Open()
     {
+        UseServices();
         Level2Scene.Register();
         OpenScene(Level2Scene.Name);
     }
@@ -22,6 +23,7 @@ public class Level2Tests : GameTest
     {
         EngineHost.Click(Choices()[0]);
         EngineHost.RunFor(0.6f);
+        Click(C + "/DialoguePanel");
         Click(C + "/DialoguePanel");
     }
 
@@ -92,15 +94,22 @@ public class Level2Tests : GameTest
         Assert.True(Choices()[1].Find("ChooseIndicator").gameObject.activeSelf);
         Assert.False(Choices()[0].GetComponent<Button>().interactable);
         EngineHost.RunFor(0.6f);
-        Assert.Equal("请帮我换衣服吧。", Text(Line + "/DialogueTextArea/CharText"));
+        // The chosen reply stays on screen, and speak and translate act on it, until a click.
+        Assert.Equal(("bú shì.", "不是。"), (Text(Line + "/DialogueTextArea/PinyinText"), Text(Line + "/DialogueTextArea/CharText")));
         Assert.True(Active(Line + "/DialogueTextArea"));
-
+        Click(Line + "/SpeakButton");
+        EngineHost.RunUntil(() => Server.State.TtsRequests.LastOrDefault()?.Text == "不是。");
         Click(Line + "/TranslateButton");
-        Assert.Equal("Please help me change clothes.", Text(Line + "/DialogueTextArea/CharText"));
+        Assert.Equal("No.", Text(Line + "/DialogueTextArea/CharText"));
         Assert.False(Active(Line + "/DialogueTextArea/PinyinText"));
         Click(Line + "/TranslateButton");
-        Assert.Equal("请帮我换衣服吧。", Text(Line + "/DialogueTextArea/CharText"));
+        Assert.Equal("不是。", Text(Line + "/DialogueTextArea/CharText"));
         Assert.True(Active(Line + "/DialogueTextArea/PinyinText"));
+
+        Click(C + "/DialoguePanel");
+        Assert.Equal("请帮我换衣服吧。", Text(Line + "/DialogueTextArea/CharText"));
+        Click(Line + "/TranslateButton");
+        Assert.Equal("Please help me change clothes.", Text(Line + "/DialogueTextArea/CharText"));
 
         foreach (var label in new[] { "x2", "x.5", "x1" })
         {

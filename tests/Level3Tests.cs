@@ -26,6 +26,8 @@ public class Level3Tests : GameTest
         Assert.True(Active(C + "/DialoguePanel"));
         EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
         EngineHost.RunFor(0.6f);
+        Assert.Equal("是的。", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
+        Click(C + "/DialoguePanel");
         Assert.Equal("我看见她了。", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
         Click(C + "/DialoguePanel");
         Assert.True(Active(B));

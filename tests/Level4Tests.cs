@@ -44,6 +44,8 @@ public class Level4Tests : GameTest
         Talk("aunt_lin");
         EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
         EngineHost.RunFor(0.6f);
+        Assert.Equal("是的，林阿姨！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
+        Click(C + "/DialoguePanel");
         Assert.Equal("谢谢你！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
         Click(C + "/DialoguePanel");
         Assert.False(Active(C + "/DialoguePanel"));
@@ -66,9 +68,21 @@ public class Level4Tests : GameTest
         Assert.False(Active(C + "/SummaryPanel"));
         Assert.True(Active(C + "/SquareView"));
 
+        // Backing out of an open dialogue leaves no handler behind: Aunt Lin's lines all show.
+        Talk("stranger");
         Click(C + "/SquareView/SquareBackButton");
         Assert.True(Active(C + "/ForkRoadView"));
         Assert.False(Active(C + "/SquareView"));
+        Assert.False(Active(C + "/DialoguePanel"));
+        Click(C + "/ForkRoadView/MapSelections/SquareButton");
+        Talk("aunt_lin");
+        EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
+        EngineHost.RunFor(0.6f);
+        Click(C + "/DialoguePanel");
+        Assert.Equal("谢谢你！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
+        Click(C + "/DialoguePanel");
+        Assert.True(Active(C + "/SummaryPanel"));
+
         Click(C + "/HomeButton");
         EngineHost.RunUntil(() => EngineHost.ActiveScene == GameScenes.LevelSelection);
     }
