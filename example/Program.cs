@@ -21,6 +21,13 @@ public static class Program
         input.text = nickname;
         Console.WriteLine($"Typed nickname: \"{nickname}\", clicking Log In");
         EngineHost.Click(GameObject.Find("LoginButton"));
+        EngineHost.RunFrame();
+        if (EngineHost.ActiveScene == GameScenes.LogIn)
+        {
+            Console.WriteLine("The nickname is empty, so login ignored it");
+            EngineHost.Quit();
+            return 1;
+        }
         EngineHost.RunUntil(() => EngineHost.ActiveScene == GameScenes.LevelSelection);
         EngineHost.RunFrame();
         Console.WriteLine("Scene: " + EngineHost.ActiveScene);

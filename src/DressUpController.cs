@@ -461,6 +461,9 @@ public class DressUpController : MonoBehaviour
 
         ApplyCardResultsToVisible();
 
+        _feedbackText.text = hasWrong ? _dressUp.wrongText : _dressUp.correctText;
+        _feedbackText.gameObject.SetActive(true);
+
         if (hasWrong)
         {
             StartCoroutine(ShakeCard());

@@ -150,7 +150,7 @@ public class GameManager : MonoBehaviour
         if (seconds <= 0) return "00:00.00";
         int minutes = (int)(seconds / 60);
         int secs = (int)(seconds % 60);
-        float frac = (seconds - (int)seconds) * 100;
+        int frac = (int)((seconds - (int)seconds) * 100);
         return string.Format("{0:D2}:{1:D2}.{2:00}", minutes, secs, frac);
     }
 

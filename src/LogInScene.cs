@@ -27,6 +27,10 @@ public class LogInScene : MonoBehaviour
 
     private void RequestMicrophonePermission()
     {
+#if UNITY_ANDROID && !UNITY_EDITOR
+        if (!UnityEngine.Android.Permission.HasUserAuthorizedPermission(UnityEngine.Android.Permission.Microphone))
+            UnityEngine.Android.Permission.RequestUserPermission(UnityEngine.Android.Permission.Microphone);
+#endif
     }
 
     public void OnLogInClick()

@@ -320,6 +320,7 @@ public class SentenceBuilder : MonoBehaviour
         else
         {
             OnIncorrect?.Invoke();
+            OnIncorrectEffect?.Invoke();
         }
     }
 

@@ -114,6 +114,7 @@ public class GameServicesTests : GameTest
         Assert.Equal(75.5f, GameManager.Instance.TotalUsageTime, 3);
         Assert.Equal("01:15.50", GameManager.FormatTimeMMSSFF(GameManager.Instance.TotalUsageTime));
         Assert.Equal("00:00.00", GameManager.FormatTimeMMSSFF(0f));
+        Assert.Equal("00:59.99", GameManager.FormatTimeMMSSFF(59.996f));
     }
 
     [Fact]

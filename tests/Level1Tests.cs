@@ -86,8 +86,14 @@ public class Level1Tests : GameTest
         Assert.Equal("再想想！", Text("Level1Canvas/FeedbackPanel/FeedbackText"));
         Assert.Equal("Check", Text(B + "/VerifyButton/Label"));
 
+        var builder = Obj(B).transform;
+        Vector3 rest = builder.localPosition;
         Click("Level1Canvas/FeedbackPanel/ConfirmButton");
+        EngineHost.RunUntil(() => !Active("Level1Canvas/FeedbackPanel"));
+        EngineHost.RunFrames(3);
+        Assert.NotEqual(rest, builder.localPosition);
         EngineHost.RunFor(0.6f);
+        Assert.Equal(rest, builder.localPosition);
         Assert.False(Active("Level1Canvas/FeedbackPanel"));
 
         Click(B + "/RedoButton");

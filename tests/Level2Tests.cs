@@ -69,6 +69,8 @@ public class Level2Tests : GameTest
 
         Click(Panel + "/VerifyButton");
         Assert.True(Obj(C + "/DressUp").GetComponent<DressUpController>().IsComplete);
+        Assert.True(Active(Panel + "/FeedbackText"));
+        Assert.Equal("恭喜成功核对！完美的搭配！", Text(Panel + "/FeedbackText"));
         EngineHost.RunFor(2.4f);
         Assert.False(Active(C + "/SummaryPanel"));
         EngineHost.RunFor(0.2f);
@@ -140,6 +142,8 @@ public class Level2Tests : GameTest
         var card = Obj(Panel + "/PreviewCard").transform;
         Vector3 rest = card.localPosition;
         Click(Panel + "/VerifyButton");
+        Assert.Equal("衣物搭配不对哦，按照提示再想想！", Text(Panel + "/FeedbackText"));
+        Assert.True(Active(Panel + "/FeedbackText"));
         EngineHost.RunFrames(3);
         Assert.NotEqual(rest, card.localPosition);
         EngineHost.RunFor(0.5f);
@@ -152,6 +156,7 @@ public class Level2Tests : GameTest
         Assert.Same(Level2Scene.Right, Mark("hair", "long"));
 
         Click(Panel + "/ResetButton");
+        Assert.False(Active(Panel + "/FeedbackText"));
         Assert.Equal(grey, LabelColor);
         Assert.False(Obj(Panel + "/VerifyButton").GetComponent<Button>().interactable);
         Assert.All(new[] { "hair", "upper", "lower" }, c => Assert.Null(Layer(c).sprite));
