@@ -78,6 +78,15 @@ public class Level3Tests : GameTest
         EngineHost.RunFor(0.6f);
     }
 
+    /// <summary>Reads a sentence into the recorder, checks the verdict and confirms it.</summary>
+    private static void Say(string sentence, string verdict)
+    {
+        Server.State.Transcript = sentence;
+        Record(Recording(sentence.TrimEnd('。')));
+        Assert.StartsWith("你朗读的句子：\n" + sentence + "\n\n" + verdict, Text(Feedback));
+        Confirm();
+    }
+
     [Fact]
     public void SentenceModePlayThroughToLevelFour()
     {
@@ -115,16 +124,10 @@ public class Level3Tests : GameTest
         Assert.Equal("Sentence Builder", Text(B + "/ModeSwitchButton/Label"));
         Assert.False(Active(B + "/WordBankContainer"));
 
-        Server.State.Transcript = "她穿红色的衬衫。";
-        Record(Recording("她穿红色的衬衫"));
-        Assert.StartsWith("你朗读的句子：\n她穿红色的衬衫。\n\nNot quite.", Text(Feedback));
-        Confirm();
+        Say("她穿红色的衬衫。", "Not quite.");
         Assert.Equal("她穿___的衬衫。", Text(B + "/QuestionTitle"));
 
-        Server.State.Transcript = "她穿蓝色的衬衫。";
-        Record(Recording("她穿蓝色的衬衫"));
-        Assert.StartsWith("你朗读的句子：\n她穿蓝色的衬衫。\n\nGreat!", Text(Feedback));
-        Confirm();
+        Say("她穿蓝色的衬衫。", "Great!");
         Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
 
         // Silence after a pass is not a pass: the step stays.
@@ -133,10 +136,7 @@ public class Level3Tests : GameTest
         Confirm();
         Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
 
-        Server.State.Transcript = "她的头发又长又黑。";
-        Record(Recording("她的头发又长又黑"));
-        Assert.StartsWith("你朗读的句子：\n她的头发又长又黑。\n\nGreat!", Text(Feedback));
-        Confirm();
+        Say("她的头发又长又黑。", "Great!");
         Assert.Equal("对，就是她！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
     }
 
