@@ -81,4 +81,19 @@ public abstract class GameTest : IDisposable
             .Select(i => i.GetComponent<TMP_Text>().text).ToArray() ?? Array.Empty<string>();
 
     protected static Vector2 Center(string path) => Obj(path).transform.position;
+
+    /// <summary>Picks the open dialogue line's first choice and waits for its reply to show.</summary>
+    protected static void ChooseFirst(string canvas)
+    {
+        EngineHost.Click(Obj(canvas + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
+        EngineHost.RunFor(0.6f);
+    }
+
+    /// <summary>Leaves a level's summary for the next scene; the level is then recorded as completed.</summary>
+    protected static void GoNext(string canvas, int level, string nextScene)
+    {
+        Click(canvas + "/SummaryPanel/GoNextButton");
+        EngineHost.RunUntil(() => EngineHost.ActiveScene == nextScene);
+        Assert.True(GameManager.Instance.Progress.IsLevelCompleted(level));
+    }
 }

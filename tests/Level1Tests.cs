@@ -69,9 +69,7 @@ public class Level1Tests : GameTest
         Assert.Equal("学生", Text("Level1Canvas/SummaryPanel/WordCards/SummaryWordCard(Clone)/Text"));
         Assert.Equal("我是学生。", Text("Level1Canvas/SummaryPanel/SentenceCards/SummarySentenceCard(Clone)/Text"));
 
-        Click("Level1Canvas/SummaryPanel/GoNextButton");
-        EngineHost.RunUntil(() => EngineHost.ActiveScene == "Level2Scene");
-        Assert.True(GameManager.Instance.Progress.IsLevelCompleted(1));
+        GoNext("Level1Canvas", 1, "Level2Scene");
         Assert.True(GameManager.Instance.Progress.IsLevelUnlocked(2));
     }
 

@@ -21,8 +21,7 @@ public class Level2Tests : GameTest
 
     private static void FinishDialogue()
     {
-        EngineHost.Click(Choices()[0]);
-        EngineHost.RunFor(0.6f);
+        ChooseFirst(C);
         Click(C + "/DialoguePanel");
         Click(C + "/DialoguePanel");
     }
@@ -76,9 +75,7 @@ public class Level2Tests : GameTest
         EngineHost.RunFor(0.2f);
         Assert.True(Active(C + "/SummaryPanel"));
 
-        Click(C + "/SummaryPanel/GoNextButton");
-        EngineHost.RunUntil(() => EngineHost.ActiveScene == "Level3Scene");
-        Assert.True(GameManager.Instance.Progress.IsLevelCompleted(2));
+        GoNext(C, 2, "Level3Scene");
     }
 
     [Fact]

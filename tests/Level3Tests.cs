@@ -24,8 +24,7 @@ public class Level3Tests : GameTest
     {
         Click(C + "/StreetView/Npcs/grandpa/BubbleClick");
         Assert.True(Active(C + "/DialoguePanel"));
-        EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
-        EngineHost.RunFor(0.6f);
+        ChooseFirst(C);
         Assert.Equal("是的。", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
         Click(C + "/DialoguePanel");
         Assert.Equal("我看见她了。", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
@@ -111,9 +110,7 @@ public class Level3Tests : GameTest
 
         Click(C + "/DialoguePanel");
         Assert.True(Active(C + "/SummaryPanel"));
-        Click(C + "/SummaryPanel/GoNextButton");
-        EngineHost.RunUntil(() => EngineHost.ActiveScene == "Level4Scene");
-        Assert.True(GameManager.Instance.Progress.IsLevelCompleted(3));
+        GoNext(C, 3, "Level4Scene");
     }
 
     [Fact]

@@ -42,8 +42,7 @@ public class Level4Tests : GameTest
         Assert.True(Active(C + "/SquareView/Npcs/aunt_lin/BubbleClick"));
 
         Talk("aunt_lin");
-        EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
-        EngineHost.RunFor(0.6f);
+        ChooseFirst(C);
         Assert.Equal("是的，林阿姨！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
         Click(C + "/DialoguePanel");
         Assert.Equal("谢谢你！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
@@ -51,9 +50,7 @@ public class Level4Tests : GameTest
         Assert.False(Active(C + "/DialoguePanel"));
         Assert.True(Active(C + "/SummaryPanel"));
 
-        Click(C + "/SummaryPanel/GoNextButton");
-        EngineHost.RunUntil(() => EngineHost.ActiveScene == "ResultScene");
-        Assert.True(GameManager.Instance.Progress.IsLevelCompleted(4));
+        GoNext(C, 4, "ResultScene");
     }
 
     [Fact]
@@ -76,8 +73,7 @@ public class Level4Tests : GameTest
         Assert.False(Active(C + "/DialoguePanel"));
         Click(C + "/ForkRoadView/MapSelections/SquareButton");
         Talk("aunt_lin");
-        EngineHost.Click(Obj(C + "/DialoguePanel/LineView/Choices").transform.GetChild(0));
-        EngineHost.RunFor(0.6f);
+        ChooseFirst(C);
         Click(C + "/DialoguePanel");
         Assert.Equal("谢谢你！", Text(C + "/DialoguePanel/LineView/DialogueTextArea/CharText"));
         Click(C + "/DialoguePanel");
