@@ -176,10 +176,10 @@ public class DeepSeekChatManager : MonoBehaviour
             // 发送请求
             var tcs = new TaskCompletionSource<bool>();
             request.SendWebRequest().completed += (_) => tcs.SetResult(true);
-            await tcs.Task;
+            // A cancel aborts the request, so the wait ends without the server's reply.
+            using (token.Register(request.Abort))
+                await tcs.Task;
 
-            // The token is checked only after the response arrives; the HTTP request itself keeps
-            // running until complete.
             token.ThrowIfCancellationRequested();
 
             if (request.result != UnityWebRequest.Result.Success)

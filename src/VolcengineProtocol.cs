@@ -184,10 +184,10 @@ public static class VolcengineProtocol
         if (textStart < 0) return "";
         textStart += textKey.Length;
 
-        // The text ends at the first quote, so a transcript containing an escaped quote is cut at
-        // that point, before any unescaping happens.
-        int textEnd = json.IndexOf('"', textStart);
-        if (textEnd < 0) return "";
+        // The text ends at the first quote that no backslash escapes.
+        int textEnd = textStart;
+        while (textEnd < json.Length && json[textEnd] != '"') textEnd += json[textEnd] == '\\' ? 2 : 1;
+        if (textEnd >= json.Length) return "";
 
         return UnescapeJson(json.Substring(textStart, textEnd - textStart));
     }
@@ -214,20 +214,23 @@ public static class VolcengineProtocol
         while (pos + 8 <= wavData.Length)
         {
             string ck = ReadFourCC(wavData, pos);
-            int size = (int)ReadUInt32LE(wavData, pos + 4);
+            uint size = ReadUInt32LE(wavData, pos + 4);
             int dataStart = pos + 8;
-            int dataEnd = dataStart + size;
+            // A data chunk whose size is all ones (unknown length, as streaming writers emit) runs
+            // to the end of the input.
+            if (ck == "data" && size == uint.MaxValue) size = (uint)(wavData.Length - dataStart);
+            long dataEnd = dataStart + (long)size;
             // A chunk that declares more bytes than the array holds ends the scan, and the whole
             // input is returned.
             if (dataEnd > wavData.Length) break;
             if (ck == "data")
             {
                 byte[] pcm = new byte[size];
-                Buffer.BlockCopy(wavData, dataStart, pcm, 0, size);
+                Buffer.BlockCopy(wavData, dataStart, pcm, 0, (int)size);
                 return pcm;
             }
             // RIFF chunks are padded to even length, so an odd size skips one extra pad byte.
-            pos = dataEnd + (size % 2);
+            pos = (int)dataEnd + (int)(size % 2);
         }
         return wavData;
     }

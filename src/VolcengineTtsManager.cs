@@ -277,10 +277,11 @@ public class VolcengineTtsManager : MonoBehaviour
         // 检查 HTTP 状态码
         if (request.result != UnityWebRequest.Result.Success)
         {
-            // On failure the request is not disposed before the throw, and the server's error body
-            // becomes part of the exception message.
+            // The server's error body becomes part of the exception message.
             string errorBody = request.downloadHandler.text;
-            throw new Exception($"TTS 请求失败 ({request.responseCode}): {errorBody}");
+            long responseCode = request.responseCode;
+            request.Dispose();
+            throw new Exception($"TTS 请求失败 ({responseCode}): {errorBody}");
         }
 
         // 解析 SSE 响应

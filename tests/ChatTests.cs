@@ -73,9 +73,10 @@ public class ChatTests : GameTest
             Assert.False(Obj(C + "/SendButton").GetComponent<UnityEngine.UI.Button>().interactable);
             Click(C + "/CancelButton");
             Assert.Contains("已取消", Text(C + "/LogText"));
+            // The connection stays open: the cancel alone ends the request.
+            EngineHost.RunUntil(() => Text(C + "/StatusText") == "错误", 5f);
         }
         listener.Stop();
-        EngineHost.RunUntil(() => Text(C + "/StatusText") == "错误");
         Assert.DoesNotContain("[DeepSeek]", Text(C + "/HistoryText"));
         Assert.True(Obj(C + "/SendButton").GetComponent<UnityEngine.UI.Button>().interactable);
     }

@@ -65,6 +65,8 @@ public class ServiceClientTests : GameTest
         w.Write(Encoding.ASCII.GetBytes("LIST")); w.Write(3); w.Write(new byte[4]);
         w.Write(Encoding.ASCII.GetBytes("data")); w.Write(4); w.Write(new byte[] { 1, 2, 3, 4 });
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, VolcengineProtocol.ExtractPcmFromWav(wav.ToArray()));
+        wav.Position = 28; w.Write(-1);
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, VolcengineProtocol.ExtractPcmFromWav(wav.ToArray()));
         var raw = new byte[] { 9, 9, 9, 9, 9, 9, 9, 9, 9, 9, 9, 9 };
         Assert.Same(raw, VolcengineProtocol.ExtractPcmFromWav(raw));
 

@@ -105,6 +105,7 @@ namespace UnityEngine.Networking
 
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
+        private readonly System.Threading.CancellationTokenSource _abort = new System.Threading.CancellationTokenSource();
 
         public string url { get; set; }
         public string method { get; set; }
@@ -122,6 +123,9 @@ namespace UnityEngine.Networking
         }
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
+
+        /// <summary>Ends a request in flight: it completes as a connection error.</summary>
+        public void Abort() => _abort.Cancel();
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -168,8 +172,8 @@ namespace UnityEngine.Networking
                     }
                     else request.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 }
-                using var response = await Client.SendAsync(request);
-                var body = await response.Content.ReadAsByteArrayAsync();
+                using var response = await Client.SendAsync(request, _abort.Token);
+                var body = await response.Content.ReadAsByteArrayAsync(_abort.Token);
                 int code = (int)response.StatusCode;
                 return code >= 400
                     ? (Result.ProtocolError, code, body, $"HTTP/1.1 {code} {response.ReasonPhrase}")
