@@ -91,6 +91,7 @@ public class DialogueLineView : MonoBehaviour
         if (_dialogueTextPinyin != null)
         {
             _dialogueTextPinyin.text = line.pinyin;
+            _dialogueTextPinyin.gameObject.SetActive(true);
         }
 
         if (_dialogueTextChar != null)

@@ -123,6 +123,7 @@ public class DressUpController : MonoBehaviour
         _clueText.text = "View Details";
         _cluePinyin.text = "";
         _detailInfoVisible = false;
+        _viewDetailBtn.gameObject.SetActive(true);
         _detailInfoContainer.SetActive(false);
         _collapseButtonImage.SetActive(false);
 
@@ -277,6 +278,7 @@ public class DressUpController : MonoBehaviour
                 string capturedColKey = colorOpt.key;
                 card.Setup(colorOpt, sel, (_) =>
                 {
+                    _cardResults.Clear();
                     _selectedColors[capturedCatKey] = capturedColKey;
                     UpdatePreview();
                     UpdateVerifyButton();
@@ -491,6 +493,8 @@ public class DressUpController : MonoBehaviour
         }
     }
 
+    private Vector3? _shakeOrigin;
+
     private IEnumerator ShakeCard()
     {
         var card = _auntLinBase.transform.parent as RectTransform;
@@ -498,7 +502,8 @@ public class DressUpController : MonoBehaviour
 
         float elapsed = 0f;
         float duration = 0.4f;
-        var orig = card.localPosition;
+        // A shake that starts during another keeps the first one's resting position.
+        var orig = _shakeOrigin ??= card.localPosition;
 
         while (elapsed < duration)
         {
@@ -508,6 +513,7 @@ public class DressUpController : MonoBehaviour
             yield return null;
         }
         card.localPosition = orig;
+        _shakeOrigin = null;
     }
 
     // ==================== Clue ====================
@@ -554,7 +560,7 @@ public class DressUpController : MonoBehaviour
         float leftOver  = -leftPx.x;
         float rightOver = rightPx.x - Screen.width;
 
-        float scale = canvas.transform.lossyScale.x;
+        float scale = canvas.scaleFactor;
         if (scale < 0.001f) scale = 1f;
 
         Vector2 shift = Vector2.zero;

@@ -25,9 +25,8 @@ public class FeedbackPanel : MonoBehaviour
         {
             _confirmButton.onClick.AddListener(HandleConfirm);
         }
-        // The whole object is deactivated once at start; Show only activates _panel, so the object
-        // must be active again before Show has an effect.
-        gameObject.SetActive(false);
+        // The panel starts hidden; Show activates it again.
+        Hide();
     }
 
     public void Show(string message, Color? textColor = null)

@@ -128,7 +128,9 @@ public class Level3Manager : MonoBehaviour
                 // The dialog is drawn over the street, so the street view stays active behind it.
                 _streetView.SetActive(true);
                 _topOrnament.SetActive(true);
-                SetupDialog();
+                // The greeting runs only before the resolution phase.
+                if (_dialogPhase != DialogPhase.Resolution)
+                    SetupDialog();
                 break;
 
             case View.Recorder:
@@ -255,8 +257,8 @@ public class Level3Manager : MonoBehaviour
     {
         _challengeResult = result;
         _resultTray.SetActive(false);
-        // ShowView(Dialog) also runs SetupDialog, which can subscribe the greeting handlers and
-        // start the greeting lines again before the resolution dialogue replaces them.
+        // In the resolution phase ShowView(Dialog) does not start the greeting again.
+        _dialogPhase = DialogPhase.Resolution;
         ShowView(View.Dialog);
         ShowResolutionDialog();
     }

@@ -248,7 +248,9 @@ public class Level3NPC : MonoBehaviour
         float overflowLeft = -bottomLeftScreen.x;
         float overflowRight = topRightScreen.x - Screen.width;
 
-        float uiScale = rootCanvas.transform.lossyScale.x;
+        // The canvas's scale factor turns screen pixels into canvas units, whatever camera renders
+        // it.
+        float uiScale = rootCanvas.scaleFactor;
         // Guards against dividing by a near-zero scale.
         if (uiScale < 0.001f) uiScale = 1f;
 

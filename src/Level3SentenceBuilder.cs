@@ -285,8 +285,8 @@ public class Level3SentenceBuilder : MonoBehaviour
             _trashBin = trashGo.transform;
         }
 
-        // Old children are reparented under the inactive trash object and are not destroyed. They
-        // disappear from view and from the layout at once, but they stay in memory.
+        // Old children are reparented under the inactive trash object, so they disappear from view
+        // and from the layout at once, and are destroyed there.
         MoveChildrenToTrash(_slotsContainer, _trashBin);
         MoveChildrenToTrash(_wordBankContainer, _trashBin);
     }
@@ -295,7 +295,11 @@ public class Level3SentenceBuilder : MonoBehaviour
     {
         if (container == null) return;
         while (container.childCount > 0)
-            container.GetChild(0).SetParent(trash, false);
+        {
+            var child = container.GetChild(0);
+            child.SetParent(trash, false);
+            Destroy(child.gameObject);
+        }
     }
 
     public void OnRedo()
@@ -325,13 +329,15 @@ public class Level3SentenceBuilder : MonoBehaviour
         }
         if (targetSlot < 0) return;
 
-        // Deduplicate: if this character is already in a slot, ignore click
+        // Deduplicate: a character is placed as often as the answers hold it, a distractor once
+        int placed = 0;
         for (int i = 0; i < _selectedWords.Length; i++)
         {
-            // Cards are matched by their character. Two options with the same character could
-            // never both be placed, because the second tap is ignored.
-            if (_selectedWords[i] == character) return;
+            // Cards are matched by their character.
+            if (_selectedWords[i] == character) placed++;
         }
+        int times = Math.Max(1, Array.FindAll(_correctAnswers, a => a == character).Length);
+        if (placed >= times) return;
 
         _selectedWords[targetSlot] = character;
         _wordPile.Remove(character);
@@ -344,8 +350,11 @@ public class Level3SentenceBuilder : MonoBehaviour
 
         foreach (var card in _cards)
         {
-            // Every card whose character matches is marked used, not only the tapped one.
-            if (card.Character == character) card.SetUsed(true);
+            // One card is marked used per placement, and every card whose character matches once
+            // the character is placed as often as it can be.
+            if (card.Character != character || card.IsUsed) continue;
+            card.SetUsed(true);
+            if (placed + 1 < times) break;
         }
 
         UpdateVerifyButton();
@@ -539,6 +548,11 @@ public class Level3SentenceBuilder : MonoBehaviour
             tts.OnPlaybackFinished -= OnAutoSpeakFinished;
             tts.OnAudioStarted -= OnSpeakAudioStarted;
             tts.OnPlaybackFinished -= OnSpeakTtsFinished;
+        }
+        if (_asr != null)
+        {
+            _asr.OnResult -= OnVoiceResult;
+            _asr.OnError -= OnVoiceError;
         }
     }
 
@@ -894,11 +908,12 @@ public class Level3SentenceBuilder : MonoBehaviour
             return;
         }
 
-        // On a match, the full sentence is shown and played, then the button switches to Next.
+        // On a match, the full sentence is shown with a passed feedback, whose confirm advances as
+        // a listener's pass does (voice mode hides the check button that Next would use).
         if (CompareVoiceResult(_voiceTranscript, fullSentence))
         {
             FillCorrectAnswersIntoLots();
-            FinishVerify(true);
+            ShowVoiceFeedback("你朗读的句子：" + text, true);
         }
         else if (_feedbackPanel != null)
         {

@@ -1,6 +1,7 @@
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 /// <summary>
 /// Fades to black, loads the scene asynchronously, then fades back in.
@@ -16,13 +17,15 @@ public class SceneLoader : MonoBehaviour
         // over scene UI.
         if (fadeCanvas == null)
         {
-            GameObject canvasObj = new GameObject("FadeCanvas", typeof(Canvas), typeof(CanvasGroup));
+            GameObject canvasObj = new GameObject("FadeCanvas", typeof(Canvas), typeof(CanvasGroup), typeof(Image));
             // Parented to this object so the overlay persists along with the GameManager across
             // loads.
             canvasObj.transform.SetParent(transform);
             Canvas c = canvasObj.GetComponent<Canvas>();
             c.renderMode = RenderMode.ScreenSpaceOverlay;
             c.sortingOrder = 999;
+            // The canvas's own full-screen image is what the fade shows.
+            canvasObj.GetComponent<Image>().color = Color.black;
             fadeCanvas = canvasObj.GetComponent<CanvasGroup>();
             fadeCanvas.alpha = 0f;
             // Starts transparent and lets clicks pass through.

@@ -211,13 +211,16 @@ public class SentenceBuilder : MonoBehaviour
         // All slots full: the click is ignored.
         if (slotIdx < 0) return;
 
-        // A character already placed cannot be placed twice, so a sentence that repeats a
-        // character can only be filled once per character.
+        // A character is placed as often as the correct sentence holds it, a distractor once.
+        int placed = 0;
         for (int i = 0; i < _selectedWords.Length; i++)
         {
             if (_selectedWords[i] == character)
-                return;
+                placed++;
         }
+        int times = Math.Max(1, Array.FindAll(_correctOrder, o => o.character == character).Length);
+        if (placed >= times)
+            return;
 
         _selectedWords[slotIdx] = character;
         _wordPile.Remove(character);
@@ -225,11 +228,15 @@ public class SentenceBuilder : MonoBehaviour
         WordOption opt = FindWordOption(character);
         _slots[slotIdx].Fill(character, opt?.pinyin ?? "", OnSlotClicked, opt, true);
 
-        // Every card with the same character is marked used, not just the clicked one.
+        // One card is marked used per placement, and every card with the same character once the
+        // character is placed as often as it can be.
         foreach (var card in _cards)
         {
-            if (card.Character == character)
+            if (card.Character == character && !card.IsUsed)
+            {
                 card.SetUsed(true);
+                if (placed + 1 < times) break;
+            }
         }
 
         UpdateVerifyButton();

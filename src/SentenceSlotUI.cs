@@ -194,7 +194,8 @@ public class SentenceSlotUI : MonoBehaviour
         // Hide hint panel until user clicks the top expand button
         if (_hintPanel != null) _hintPanel.SetActive(false);
 
-        // Cache original position for clamping
+        // Cache original position for clamping, undoing a clamp that a clear left behind
+        if (_hintPanelRt != null) _hintPanelRt.anchoredPosition = _hintPanelOriginalPos;
         _hintPanelRt = _hintPanel?.GetComponent<RectTransform>();
         if (_hintPanelRt != null)
             _hintPanelOriginalPos = _hintPanelRt.anchoredPosition;
@@ -229,7 +230,8 @@ public class SentenceSlotUI : MonoBehaviour
             _speedButton.onClick.AddListener(WordCardUI.ToggleSharedSpeed);
             WordCardUI.UpdateSharedSpeedLabel(_speedButtonLabel);
             // Keeps the speed label in step when any card or slot changes the shared speed. Clear
-            // and OnDestroy remove this handler.
+            // and OnDestroy remove this handler; a fill replaces the one before.
+            WordCardUI.OnSpeedChanged -= OnSpeedChanged;
             WordCardUI.OnSpeedChanged += OnSpeedChanged;
         }
     }
@@ -326,15 +328,15 @@ public class SentenceSlotUI : MonoBehaviour
         // Only the x axis is clamped, and the left edge wins when both overflow.
         float overflowLeft = -leftScreen.x;
         float overflowRight = rightScreen.x - Screen.width;
-        float lossyScale = canvas.transform.lossyScale.x;
+        float scale = canvas.scaleFactor;
         // Guards against dividing by a near-zero canvas scale.
-        if (lossyScale < 0.001f) lossyScale = 1f;
+        if (scale < 0.001f) scale = 1f;
 
         Vector2 offset = Vector2.zero;
         if (overflowLeft > 0)
-            offset.x = overflowLeft / lossyScale;
+            offset.x = overflowLeft / scale;
         else if (overflowRight > 0)
-            offset.x = -overflowRight / lossyScale;
+            offset.x = -overflowRight / scale;
 
         _hintPanelRt.anchoredPosition = _hintPanelOriginalPos + offset;
     }

@@ -80,8 +80,9 @@ public class WordCardUI : MonoBehaviour
     private void OnEnable()
     {
         // The subscription lives only while the card is enabled, so disabled cards skip label
-        // updates. Start refreshes the label once at first enable.
+        // updates; each enable refreshes the label.
         OnSpeedChanged += UpdateSpeedLabel;
+        UpdateSpeedLabel();
     }
 
     private void OnDisable()
@@ -291,14 +292,14 @@ public class WordCardUI : MonoBehaviour
         float overflowRight = rightScreen.x - Screen.width;
 
         // 使用 Canvas 的缩放比例将屏幕像素偏移转换回 anchoredPosition 偏移
-        float lossyScale = canvas.transform.lossyScale.x;
-        if (lossyScale < 0.001f) lossyScale = 1f;
+        float scale = canvas.scaleFactor;
+        if (scale < 0.001f) scale = 1f;
 
         Vector2 offset = Vector2.zero;
         if (overflowLeft > 0)
-            offset.x = overflowLeft / lossyScale;
+            offset.x = overflowLeft / scale;
         else if (overflowRight > 0)
-            offset.x = -overflowRight / lossyScale;
+            offset.x = -overflowRight / scale;
 
          _hintPanelRt.anchoredPosition = _hintPanelOriginalPos + offset;
     }

@@ -122,6 +122,7 @@ public class GameServicesTests : GameTest
     {
         LogIn("Gil");
         var fade = GameManager.Instance.transform.Find("FadeCanvas").GetComponent<CanvasGroup>();
+        Assert.Equal(Color.black, fade.GetComponent<UnityEngine.UI.Image>().color);
 
         GameManager.Instance.GoToLevel(3);
         EngineHost.RunFrames(5);

@@ -16,7 +16,8 @@ public class Level1Tests : GameTest
     {
         Register(
             Step("我是学生", null, new[] { Wo, Shi, Xue }, Word("你", "nǐ"), Word("我", "wǒ")),
-            Step("他很高", "他在前面，再试试！", new[] { Word("他", "tā"), Word("很", "hěn"), Word("高", "gāo") }, Word("矮", "ǎi")));
+            Step("他很高", "他在前面，再试试！", new[] { Word("他", "tā"), Word("很", "hěn"), Word("高", "gāo") }, Word("矮", "ǎi")),
+            Step("谢谢你", null, new[] { Word("谢", "xiè"), Word("谢", "xiè"), Word("你", "nǐ") }));
         OpenScene(Name);
         EngineHost.RunFrame();
     }
@@ -24,11 +25,12 @@ public class Level1Tests : GameTest
     private static WordCardUI Card(string character) =>
         Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().First(c => c.Character == character);
 
-    private static Button Select(string character) => Card(character).transform.Find("SelectButton").GetComponent<Button>();
 
     private static void Pick(params string[] characters)
     {
-        foreach (var c in characters) EngineHost.Click(Select(c));
+        foreach (var c in characters)
+            EngineHost.Click(Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().First(w => w.Character == c && !w.IsUsed)
+                .transform.Find("SelectButton"));
     }
 
     private static SentenceSlotUI[] Slots() => Obj(B + "/SlotsContainer").GetComponentsInChildren<SentenceSlotUI>();
@@ -65,6 +67,12 @@ public class Level1Tests : GameTest
         Pick("他", "很", "高");
         Check();
         Click(B + "/VerifyButton");
+        EngineHost.RunFrame();
+
+        // A character that the sentence holds twice is placed twice.
+        Pick("谢", "谢", "你");
+        Check();
+        Click(B + "/VerifyButton");
         Assert.True(Active("Level1Canvas/SummaryPanel"));
         Assert.Equal("学生", Text("Level1Canvas/SummaryPanel/WordCards/SummaryWordCard(Clone)/Text"));
         Assert.Equal("我是学生。", Text("Level1Canvas/SummaryPanel/SentenceCards/SummarySentenceCard(Clone)/Text"));
@@ -80,19 +88,19 @@ public class Level1Tests : GameTest
         Pick("是", "我", "学生");
         Check();
         Assert.Equal(new[] { Prefabs.SlotIncorrect, Prefabs.SlotIncorrect, Prefabs.SlotCorrect }, Marks());
-        Assert.True(Active("Level1Canvas/FeedbackPanel"));
-        Assert.Equal("再想想！", Text("Level1Canvas/FeedbackPanel/FeedbackText"));
+        Assert.True(Active("Level1Canvas/Feedback/FeedbackPanel"));
+        Assert.Equal("再想想！", Text("Level1Canvas/Feedback/FeedbackPanel/FeedbackText"));
         Assert.Equal("Check", Text(B + "/VerifyButton/Label"));
 
         var builder = Obj(B).transform;
         Vector3 rest = builder.localPosition;
-        Click("Level1Canvas/FeedbackPanel/ConfirmButton");
-        EngineHost.RunUntil(() => !Active("Level1Canvas/FeedbackPanel"));
+        Click("Level1Canvas/Feedback/FeedbackPanel/ConfirmButton");
+        EngineHost.RunUntil(() => !Active("Level1Canvas/Feedback/FeedbackPanel"));
         EngineHost.RunFrames(3);
         Assert.NotEqual(rest, builder.localPosition);
         EngineHost.RunFor(0.6f);
         Assert.Equal(rest, builder.localPosition);
-        Assert.False(Active("Level1Canvas/FeedbackPanel"));
+        Assert.False(Active("Level1Canvas/Feedback/FeedbackPanel"));
 
         Click(B + "/RedoButton");
         Assert.All(Slots(), s => Assert.False(s.IsFilled));
@@ -104,7 +112,7 @@ public class Level1Tests : GameTest
         EngineHost.RunFrame();
         Pick("很", "他", "高");
         Check();
-        Assert.Equal("他在前面，再试试！", Text("Level1Canvas/FeedbackPanel/FeedbackText"));
+        Assert.Equal("他在前面，再试试！", Text("Level1Canvas/Feedback/FeedbackPanel/FeedbackText"));
     }
 
     [Fact]

@@ -105,8 +105,10 @@ public class Level2Tests : GameTest
         Assert.Equal("不是。", Text(Line + "/DialogueTextArea/CharText"));
         Assert.True(Active(Line + "/DialogueTextArea/PinyinText"));
 
+        Click(Line + "/TranslateButton");
         Click(C + "/DialoguePanel");
         Assert.Equal("请帮我换衣服吧。", Text(Line + "/DialogueTextArea/CharText"));
+        Assert.True(Active(Line + "/DialogueTextArea/PinyinText"));
         Click(Line + "/TranslateButton");
         Assert.Equal("Please help me change clothes.", Text(Line + "/DialogueTextArea/CharText"));
 

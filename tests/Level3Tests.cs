@@ -10,7 +10,7 @@ public class Level3Tests : GameTest
 {
     private const string C = "Level3Canvas";
     private const string B = C + "/RecorderView/SentenceBuilder";
-    private const string Feedback = C + "/FeedbackPanel/FeedbackText";
+    private const string Feedback = C + "/Feedback/FeedbackPanel/FeedbackText";
 
     private void Open(bool keys = true)
     {
@@ -68,12 +68,12 @@ public class Level3Tests : GameTest
         Assert.Equal("Recording...Click to stop", Text(B + "/RecordText"));
         EngineHost.RunFor(heard.Length / 16000f + 0.1f);
         Click(B + "/VoiceInputButton");
-        EngineHost.RunUntil(() => Active(C + "/FeedbackPanel"));
+        EngineHost.RunUntil(() => Active(C + "/Feedback/FeedbackPanel"));
     }
 
     private static void Confirm()
     {
-        Click(C + "/FeedbackPanel/ConfirmButton");
+        Click(C + "/Feedback/FeedbackPanel/ConfirmButton");
         EngineHost.RunFor(0.6f);
     }
 
@@ -155,6 +155,14 @@ public class Level3Tests : GameTest
         Server.State.Transcript = "她穿蓝色的衬衫。";
         Record(Recording("她穿蓝色的衬衫"));
         Assert.Equal("网络异常，请重试", Text(Feedback));
+        Confirm();
+
+        // With no transcript listener the builder judges the reading itself, and its pass advances.
+        Obj(B).GetComponent<Level3SentenceBuilder>().OnVoiceTranscript = null;
+        Record(Recording("她穿蓝色的衬衫"));
+        Assert.Equal("你朗读的句子：她穿蓝色的衬衫。", Text(Feedback));
+        Confirm();
+        Assert.Equal("她的头发又___又___。", Text(B + "/QuestionTitle"));
     }
 
     [Fact]

@@ -14,6 +14,7 @@ namespace UnityEngine
         public RenderMode renderMode { get => mode; set => mode = value; }
         public int sortingOrder { get => order; set => order = value; }
         public Camera worldCamera { get; set; }
+        public float scaleFactor { get; set; } = 1f;
         public static void ForceUpdateCanvases() { }
     }
 

@@ -76,11 +76,12 @@ public static class Prefabs
         return card;
     }
 
-    /// <summary>A FeedbackPanel whose _panel is its own object.</summary>
+    /// <summary>A FeedbackPanel on its own object, with the panel that it shows as a child.</summary>
     public static FeedbackPanel Feedback(Transform parent)
     {
-        var panel = Image("FeedbackPanel", parent, 0, 0, 600, 300);
-        return panel.gameObject.AddComponent<FeedbackPanel>().Set(
+        var host = Node("Feedback", parent);
+        var panel = Image("FeedbackPanel", host.transform, 0, 0, 600, 300);
+        return host.AddComponent<FeedbackPanel>().Set(
             "_panel", panel.gameObject,
             "_feedbackText", Text("FeedbackText", panel.transform, "", 0, 50, 500, 120),
             "_confirmButton", Button("ConfirmButton", panel.transform, "OK", 0, -100),
