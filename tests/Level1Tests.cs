@@ -9,6 +9,7 @@ using static Level1Scene;
 public class Level1Tests : GameTest
 {
     private const string B = "Level1Canvas/SentenceBuilder";
+    private const string Feedback = "Level1Canvas/Feedback/FeedbackPanel";
 
     private static readonly WordOption Wo = Word("我", "wǒ"), Shi = Word("是", "shì"), Xue = Word("学生", "xué sheng");
 
@@ -22,15 +23,15 @@ public class Level1Tests : GameTest
         EngineHost.RunFrame();
     }
 
-    private static WordCardUI Card(string character) =>
-        Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().First(c => c.Character == character);
+    private static WordCardUI[] Bank() => Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>();
 
+    private static WordCardUI Card(string character) => Bank().First(c => c.Character == character);
 
+    /// <summary>Clicks the first card of each character that is not used yet.</summary>
     private static void Pick(params string[] characters)
     {
         foreach (var c in characters)
-            EngineHost.Click(Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().First(w => w.Character == c && !w.IsUsed)
-                .transform.Find("SelectButton"));
+            EngineHost.Click(Bank().First(w => w.Character == c && !w.IsUsed).transform.Find("SelectButton"));
     }
 
     private static SentenceSlotUI[] Slots() => Obj(B + "/SlotsContainer").GetComponentsInChildren<SentenceSlotUI>();
@@ -88,23 +89,23 @@ public class Level1Tests : GameTest
         Pick("是", "我", "学生");
         Check();
         Assert.Equal(new[] { Prefabs.SlotIncorrect, Prefabs.SlotIncorrect, Prefabs.SlotCorrect }, Marks());
-        Assert.True(Active("Level1Canvas/Feedback/FeedbackPanel"));
-        Assert.Equal("再想想！", Text("Level1Canvas/Feedback/FeedbackPanel/FeedbackText"));
+        Assert.True(Active(Feedback));
+        Assert.Equal("再想想！", Text(Feedback + "/FeedbackText"));
         Assert.Equal("Check", Text(B + "/VerifyButton/Label"));
 
         var builder = Obj(B).transform;
         Vector3 rest = builder.localPosition;
-        Click("Level1Canvas/Feedback/FeedbackPanel/ConfirmButton");
-        EngineHost.RunUntil(() => !Active("Level1Canvas/Feedback/FeedbackPanel"));
+        Click(Feedback + "/ConfirmButton");
+        EngineHost.RunUntil(() => !Active(Feedback));
         EngineHost.RunFrames(3);
         Assert.NotEqual(rest, builder.localPosition);
         EngineHost.RunFor(0.6f);
         Assert.Equal(rest, builder.localPosition);
-        Assert.False(Active("Level1Canvas/Feedback/FeedbackPanel"));
+        Assert.False(Active(Feedback));
 
         Click(B + "/RedoButton");
         Assert.All(Slots(), s => Assert.False(s.IsFilled));
-        Assert.All(Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>(), c => Assert.False(c.IsUsed));
+        Assert.All(Bank(), c => Assert.False(c.IsUsed));
 
         Pick("我", "是", "学生");
         Check();
@@ -112,7 +113,7 @@ public class Level1Tests : GameTest
         EngineHost.RunFrame();
         Pick("很", "他", "高");
         Check();
-        Assert.Equal("他在前面，再试试！", Text("Level1Canvas/Feedback/FeedbackPanel/FeedbackText"));
+        Assert.Equal("他在前面，再试试！", Text(Feedback + "/FeedbackText"));
     }
 
     [Fact]
@@ -122,7 +123,7 @@ public class Level1Tests : GameTest
         var verify = Obj(B + "/VerifyButton").GetComponent<Button>();
         Pick("我");
         Assert.False(verify.interactable);
-        Assert.All(Obj(B + "/WordBankContainer").GetComponentsInChildren<WordCardUI>().Where(c => c.Character == "我"),
+        Assert.All(Bank().Where(c => c.Character == "我"),
             c => Assert.False(c.transform.Find("SelectButton").GetComponent<Button>().interactable));
 
         Pick("是");

@@ -10,7 +10,8 @@ public class Level3Tests : GameTest
 {
     private const string C = "Level3Canvas";
     private const string B = C + "/RecorderView/SentenceBuilder";
-    private const string Feedback = C + "/Feedback/FeedbackPanel/FeedbackText";
+    private const string Panel = C + "/Feedback/FeedbackPanel";
+    private const string Feedback = Panel + "/FeedbackText";
 
     private void Open(bool keys = true)
     {
@@ -68,12 +69,12 @@ public class Level3Tests : GameTest
         Assert.Equal("Recording...Click to stop", Text(B + "/RecordText"));
         EngineHost.RunFor(heard.Length / 16000f + 0.1f);
         Click(B + "/VoiceInputButton");
-        EngineHost.RunUntil(() => Active(C + "/Feedback/FeedbackPanel"));
+        EngineHost.RunUntil(() => Active(Panel));
     }
 
     private static void Confirm()
     {
-        Click(C + "/Feedback/FeedbackPanel/ConfirmButton");
+        Click(Panel + "/ConfirmButton");
         EngineHost.RunFor(0.6f);
     }
 
