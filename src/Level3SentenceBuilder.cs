@@ -475,7 +475,7 @@ public class Level3SentenceBuilder : MonoBehaviour
         // advances. It fills the sentence and invokes OnNext, then OnCorrect.
         if (_pendingIsCorrect)
         {
-            FillCorrectAnswersIntoLots();
+            FillCorrectAnswersIntoSlots();
             OnNext?.Invoke();
             OnCorrect?.Invoke();
         }
@@ -912,7 +912,7 @@ public class Level3SentenceBuilder : MonoBehaviour
         // a listener's pass does (voice mode hides the check button that Next would use).
         if (CompareVoiceResult(_voiceTranscript, fullSentence))
         {
-            FillCorrectAnswersIntoLots();
+            FillCorrectAnswersIntoSlots();
             ShowVoiceFeedback("你朗读的句子：" + text, true);
         }
         else if (_feedbackPanel != null)
@@ -923,7 +923,7 @@ public class Level3SentenceBuilder : MonoBehaviour
     }
 
     /// <summary>答对时把标准答案填入所有未填充的坑位，展现完整句子。</summary>
-    private void FillCorrectAnswersIntoLots()
+    private void FillCorrectAnswersIntoSlots()
     {
         if (_correctAnswers == null || _slots == null) return;
         for (int i = 0; i < _slots.Count && i < _correctAnswers.Length; i++)

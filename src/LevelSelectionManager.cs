@@ -83,8 +83,8 @@ public class LevelSelectionManager : MonoBehaviour
 
     private void OnLanguageClick()
     {
-        var lanBtnRect = transform.Find("FuncBtns/LanguageBtn") as RectTransform;
-        FloatingText.Show("Language feature not available", lanBtnRect, Color.black, 28f);
+        var languageBtnRect = transform.Find("FuncBtns/LanguageBtn") as RectTransform;
+        FloatingText.Show("Language feature not available", languageBtnRect, Color.black, 28f);
     }
 
     private void OnEnable()

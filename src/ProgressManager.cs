@@ -24,12 +24,12 @@ public class ProgressManager
     private const string DefaultSave = "[{\"id\":1,\"completed\":false,\"unlocked\":true}]";
 
     private readonly System.Func<string, string> _keyMapper;
-    private string K(string baseKey) => _keyMapper?.Invoke(baseKey) ?? baseKey;
+    private string UserKey(string baseKey) => _keyMapper?.Invoke(baseKey) ?? baseKey;
 
     public bool IsBilingual
     {
-        get => PlayerPrefs.GetInt(K(BilingualKey), 0) == 1;
-        set => PlayerPrefs.SetInt(K(BilingualKey), value ? 1 : 0);
+        get => PlayerPrefs.GetInt(UserKey(BilingualKey), 0) == 1;
+        set => PlayerPrefs.SetInt(UserKey(BilingualKey), value ? 1 : 0);
     }
 
     [System.Serializable]
@@ -101,7 +101,7 @@ public class ProgressManager
 
     private void LoadProgress()
     {
-        string json = PlayerPrefs.GetString(K(LevelsKey), DefaultSave);
+        string json = PlayerPrefs.GetString(UserKey(LevelsKey), DefaultSave);
         try
         {
             // JsonUtility cannot parse a bare array, so the stored array is wrapped as an "items"
@@ -124,7 +124,7 @@ public class ProgressManager
         }
 
         // The first load writes the defaults so the key exists from then on.
-        if (!PlayerPrefs.HasKey(K(LevelsKey)))
+        if (!PlayerPrefs.HasKey(UserKey(LevelsKey)))
         {
             SaveProgress();
         }
@@ -136,7 +136,7 @@ public class ProgressManager
         // Strips the wrapper and keeps only the bracketed array, matching the format LoadProgress
         // expects.
         json = json.Substring(json.IndexOf('['), json.LastIndexOf(']') - json.IndexOf('[') + 1);
-        PlayerPrefs.SetString(K(LevelsKey), json);
+        PlayerPrefs.SetString(UserKey(LevelsKey), json);
         PlayerPrefs.Save();
     }
 }

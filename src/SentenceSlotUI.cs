@@ -315,14 +315,14 @@ public class SentenceSlotUI : MonoBehaviour
     {
         if (_hintPanelRt == null) return;
 
-        var wc = new Vector3[4];
-        _hintPanelRt.GetWorldCorners(wc);
+        var corners = new Vector3[4];
+        _hintPanelRt.GetWorldCorners(corners);
 
         var canvas = _hintPanelRt.GetComponentInParent<Canvas>();
         if (canvas == null) return;
 
-        Vector2 leftScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, wc[0]);
-        Vector2 rightScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, wc[2]);
+        Vector2 leftScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, corners[0]);
+        Vector2 rightScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, corners[2]);
 
         // Finds how far the panel sticks out past the left or right screen edge, in screen pixels.
         // Only the x axis is clamped, and the left edge wins when both overflow.

@@ -213,17 +213,17 @@ public static class VolcengineProtocol
         int pos = 12;
         while (pos + 8 <= wavData.Length)
         {
-            string ck = ReadFourCC(wavData, pos);
+            string chunkId = ReadFourCC(wavData, pos);
             uint size = ReadUInt32LE(wavData, pos + 4);
             int dataStart = pos + 8;
             // A data chunk whose size is all ones (unknown length, as streaming writers emit) runs
             // to the end of the input.
-            if (ck == "data" && size == uint.MaxValue) size = (uint)(wavData.Length - dataStart);
+            if (chunkId == "data" && size == uint.MaxValue) size = (uint)(wavData.Length - dataStart);
             long dataEnd = dataStart + (long)size;
             // A chunk that declares more bytes than the array holds ends the scan, and the whole
             // input is returned.
             if (dataEnd > wavData.Length) break;
-            if (ck == "data")
+            if (chunkId == "data")
             {
                 byte[] pcm = new byte[size];
                 Buffer.BlockCopy(wavData, dataStart, pcm, 0, (int)size);

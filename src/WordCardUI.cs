@@ -276,15 +276,15 @@ public class WordCardUI : MonoBehaviour
         if (_hintPanelRt == null) return;
 
         // 获取提示框四个角的世界坐标
-        var wc = new Vector3[4];
-        _hintPanelRt.GetWorldCorners(wc);
+        var corners = new Vector3[4];
+        _hintPanelRt.GetWorldCorners(corners);
 
         // 找到 Canvas 摄像机用于坐标转换
         var canvas = _hintPanelRt.GetComponentInParent<Canvas>();
         if (canvas == null) return;
 
-        Vector2 leftScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, wc[0]);
-        Vector2 rightScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, wc[2]);
+        Vector2 leftScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, corners[0]);
+        Vector2 rightScreen = RectTransformUtility.WorldToScreenPoint(canvas.worldCamera, corners[2]);
 
         // A positive value means the panel overflows that edge. The panel is shifted back inside
         // by only that amount.
