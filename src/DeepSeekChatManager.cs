@@ -17,18 +17,15 @@ using UnityEngine.Networking;
 /// </summary>
 public class DeepSeekChatManager : MonoBehaviour
 {
-    /// <summary>
-    /// Unused here; the serialized fields below hold the values actually sent.
-    /// </summary>
     private const string DEFAULT_API_URL = "https://api.deepseek.com/v1/chat/completions";
     private const string DEFAULT_MODEL = "deepseek-chat";
 
     [Header("DeepSeek 凭证")]
-    [SerializeField] private string _apiUrl = "https://api.deepseek.com/v1/chat/completions";
+    [SerializeField] private string _apiUrl = DEFAULT_API_URL;
     [SerializeField] private string _apiKey = "";
 
     [Header("默认参数")]
-    [SerializeField] private string _model = "deepseek-chat";
+    [SerializeField] private string _model = DEFAULT_MODEL;
     /// <summary>
     /// Copied into each request; the defaults in DeepSeekRequest are overwritten every time.
     /// </summary>

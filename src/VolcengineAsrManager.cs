@@ -25,7 +25,7 @@ public class VolcengineAsrManager : MonoBehaviour
     [SerializeField] private string _accessKey = "";
     [SerializeField] private string _apiKey = "";  // X-Api-Key 认证方式（与 AppKey+AccessKey 二选一）
 
-    [SerializeField] private string _resourceId = "volc.seedasr.sauc.duration";
+    [SerializeField] private string _resourceId = DEFAULT_RESOURCE_ID;
     [SerializeField] private string _wsUrl = DEFAULT_WS_URL;
 
     private AudioClip _recordedClip;

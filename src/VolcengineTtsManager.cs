@@ -54,8 +54,8 @@ public class VolcengineTtsManager : MonoBehaviour
     [SerializeField] private string _apiKey        = "";
 
     [Header("TTS 配置")]
-    [SerializeField] private string _resourceId    = "seed-tts-2.0";
-    [SerializeField] private string _speaker       = "zh_female_shuangkuaisisi_uranus_bigtts";
+    [SerializeField] private string _resourceId    = DEFAULT_RESOURCE_ID;
+    [SerializeField] private string _speaker       = DEFAULT_SPEAKER;
     [SerializeField] private string _sseUrl        = DEFAULT_SSE_URL;
 
     // ==================== 常量 ====================
