@@ -213,11 +213,9 @@ public class DialogueLineView : MonoBehaviour
             var indicator = btnObj.transform.Find("ChooseIndicator");
 
             var btn = btnObj.GetComponent<Button>();
-            // A per-iteration copy keeps each button's listener tied to its own choice.
-            var capturedChoice = choice;
             btn.onClick.AddListener(() =>
             {
-                StartCoroutine(HandleChoiceClick(indicator, btn, capturedChoice));
+                StartCoroutine(HandleChoiceClick(indicator, btn, choice));
             });
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -57,11 +58,11 @@ public class DressUpController : MonoBehaviour
     private int _currentTabIndex;
 
     // 选中状态 - 每个分类：styleKey + colorKey
-    private System.Collections.Generic.Dictionary<string, string> _selectedStyles = new System.Collections.Generic.Dictionary<string, string>();
-    private System.Collections.Generic.Dictionary<string, string> _selectedColors = new System.Collections.Generic.Dictionary<string, string>();
+    private Dictionary<string, string> _selectedStyles = new Dictionary<string, string>();
+    private Dictionary<string, string> _selectedColors = new Dictionary<string, string>();
 
     // 检验结果
-    private System.Collections.Generic.Dictionary<string, (bool selected, bool correct)> _cardResults = new System.Collections.Generic.Dictionary<string, (bool, bool)>();
+    private Dictionary<string, (bool selected, bool correct)> _cardResults = new Dictionary<string, (bool, bool)>();
 
     public bool IsComplete { get; private set; }
 
@@ -70,7 +71,7 @@ public class DressUpController : MonoBehaviour
     private bool _verifyLabelCached;
 
     // Category → Image 映射
-    private System.Collections.Generic.Dictionary<string, Image> _layerImageDict = new System.Collections.Generic.Dictionary<string, Image>();
+    private Dictionary<string, Image> _layerImageDict = new Dictionary<string, Image>();
 
     private void Awake()
     {
@@ -274,12 +275,11 @@ public class DressUpController : MonoBehaviour
             if (card != null)
             {
                 bool sel = selectedColor == colorOpt.key;
-                string capturedCatKey = categoryKey;
                 string capturedColKey = colorOpt.key;
                 card.Setup(colorOpt, sel, (_) =>
                 {
                     _cardResults.Clear();
-                    _selectedColors[capturedCatKey] = capturedColKey;
+                    _selectedColors[categoryKey] = capturedColKey;
                     UpdatePreview();
                     UpdateVerifyButton();
                     SwitchTab(_currentTabIndex);
@@ -418,7 +418,7 @@ public class DressUpController : MonoBehaviour
     {
         var labelRT = _verifyBtn.transform.Find("Label");
         if (labelRT == null) return;
-        var tmp = labelRT.GetComponent<TMPro.TextMeshProUGUI>();
+        var tmp = labelRT.GetComponent<TextMeshProUGUI>();
         if (tmp == null) return;
 
         if (!_verifyLabelCached)
@@ -626,7 +626,7 @@ public class DressUpController : MonoBehaviour
             GameManager.Instance.Tts.SetSpeed(_clueSpeed);
 
         // 更新速度按钮文字
-        var speedText = _clueSpeedBtn?.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        var speedText = _clueSpeedBtn?.GetComponentInChildren<TextMeshProUGUI>();
         if (speedText != null)
         {
             speedText.text = _clueSpeed == 1.0f ? "x1" : _clueSpeed == 0.5f ? "x.5" : "x2";

@@ -16,7 +16,7 @@ public class FloatingText : MonoBehaviour
         Show(text, anchor, Color.yellow, 28f);
     }
 
-    public static void Show(string text, RectTransform anchor, UnityEngine.Color color, float fontSize)
+    public static void Show(string text, RectTransform anchor, Color color, float fontSize)
     {
         if (_instance == null)
         {
@@ -87,7 +87,7 @@ public class FloatingText : MonoBehaviour
         }
     }
 
-    private void ShowInternal(string text, RectTransform anchor, UnityEngine.Color color, float fontSize)
+    private void ShowInternal(string text, RectTransform anchor, Color color, float fontSize)
     {
         var item = GetOrCreateItem();
         item.Show(text, anchor, _duration, _floatDistance, color, fontSize);

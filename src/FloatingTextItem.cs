@@ -18,7 +18,7 @@ public class FloatingTextItem : MonoBehaviour
         _rt = GetComponent<RectTransform>();
     }
 
-    public void Show(string text, RectTransform anchor, float duration, float floatDistance, UnityEngine.Color color, float fontSize)
+    public void Show(string text, RectTransform anchor, float duration, float floatDistance, Color color, float fontSize)
     {
         // Pooled items are inactive; activating first runs Awake so _text and _rt are set before
         // use.
@@ -48,7 +48,7 @@ public class FloatingTextItem : MonoBehaviour
         }
         else
         {
-            _rt.position = (Vector3)(screenPos + new Vector2(0, 30));
+            _rt.position = screenPos + new Vector2(0, 30);
         }
 
         // Motion starts from the anchored position just set, so Update drifts up from the anchor.

@@ -48,7 +48,7 @@ public class Level1Manager : MonoBehaviour
         StartCoroutine(ShowBeginnerGuide());
     }
 
-    private System.Collections.IEnumerator ShowBeginnerGuide()
+    private IEnumerator ShowBeginnerGuide()
     {
         // 等一帧确保 UI 已初始化
         yield return null;

@@ -7,7 +7,7 @@ public class WordBlockOption
     public string pinyin;
 }
 
-[CreateAssetMenuAttribute(fileName = "Level3Config", menuName = "ChineseLearning/Level3 Config")]
+[CreateAssetMenu(fileName = "Level3Config", menuName = "ChineseLearning/Level3 Config")]
 public class Level3ConfigSO : ScriptableObject
 {
     [Header("Word Blocks for Challenge")]

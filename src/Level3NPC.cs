@@ -138,13 +138,12 @@ public class Level3NPC : MonoBehaviour
         // Clears earlier runtime listeners so that calling Setup again does not report one click
         // several times.
         btn.onClick.RemoveAllListeners();
-        // The id and callback are copied at setup time, so a later change to _npcId does not
-        // change what this listener reports.
+        // The id is copied at setup time, so a later change to _npcId does not change what the
+        // listeners report.
         string capturedId = _npcId;
-        Action<string> capturedOnClick = onClick;
         btn.onClick.AddListener(() => 
         {
-            capturedOnClick?.Invoke(capturedId);
+            onClick?.Invoke(capturedId);
         });
 
         // Also bind the separate BubbleClick button if it exists
@@ -154,11 +153,9 @@ public class Level3NPC : MonoBehaviour
             if (bubbleClickBtn != null)
             {
                 bubbleClickBtn.onClick.RemoveAllListeners();
-                string capturedIdForBubble = _npcId;
-                Action<string> capturedOnClickForBubble = onClick;
                 bubbleClickBtn.onClick.AddListener(() => 
                 {
-                    capturedOnClickForBubble?.Invoke(capturedIdForBubble);
+                    onClick?.Invoke(capturedId);
                 });
             }
         }

@@ -83,11 +83,11 @@ public class Level3SentenceBuilder : MonoBehaviour
         _feedbackPanel.Show(message, passed ? new Color(0.2f, 0.7f, 0.3f) : new Color(1f, 0.5f, 0.2f));
     }
 
-    public System.Action OnCorrect;
-    public System.Action OnIncorrect;
-    public System.Action OnNext;
-    public System.Action<bool, string[], string[]> OnVerifyResult;
-    public System.Action<string, string> OnVoiceTranscript;
+    public Action OnCorrect;
+    public Action OnIncorrect;
+    public Action OnNext;
+    public Action<bool, string[], string[]> OnVerifyResult;
+    public Action<string, string> OnVoiceTranscript;
 
     private Transform _trashBin;
     private List<string> _wordPile = new();
@@ -304,7 +304,6 @@ public class Level3SentenceBuilder : MonoBehaviour
 
     public void OnRedo()
     {
-        var parts = _template.Split(new[] { "___" }, StringSplitOptions.None);
         for (int i = 0; i < _selectedWords.Length; i++) _selectedWords[i] = null;
         _wordPile.Clear();
         for (int i = 0; i < _allOptions.Length; i++) _wordPile.Add(_allOptions[i].character);

@@ -290,7 +290,7 @@ public class SentenceSlotUI : MonoBehaviour
 
         if (!PointerPress.TryGetPressPosition(out Vector2 pressPos)) return;
         var eventData = new PointerEventData(EventSystem.current) { position = pressPos };
-        var results = new System.Collections.Generic.List<RaycastResult>();
+        var results = new List<RaycastResult>();
         EventSystem.current.RaycastAll(eventData, results);
 
         bool clickedHintOrButton = false;

@@ -109,7 +109,7 @@ public static class VolcengineProtocol
             int payloadStart = offset + 12;
             // The payload end is clamped to the received length, so a declared size larger than
             // the frame yields a truncated payload instead of an out-of-range copy.
-            int payloadEnd = System.Math.Min(payloadStart + (int)size, offset + length);
+            int payloadEnd = Math.Min(payloadStart + (int)size, offset + length);
 
             byte[] rawPayload;
             if (payloadEnd > payloadStart)
