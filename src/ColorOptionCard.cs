@@ -5,13 +5,11 @@ using System;
 
 /// <summary>
 /// 颜色选项卡片UI — 显示颜色色块、名称，点击后选中并朗读。
+/// Card for one colour choice. Selecting it speaks the colour and reports its key, and the speak
+/// button only speaks.
 /// </summary>
 public class ColorOptionCard : MonoBehaviour
 {
-    /// <summary>
-    /// Card for one colour choice. Selecting it speaks the colour and reports its key, and the
-    /// speak button only speaks.
-    /// </summary>
     [SerializeField] private Image _colorSwatch;
     [SerializeField] private TextMeshProUGUI _nameText;
     [SerializeField] private TextMeshProUGUI _pinyinText;

@@ -45,7 +45,7 @@ public class DressUpController : MonoBehaviour
 
     [Header("Options Panel")]
     [SerializeField] private Transform _optionsPanelContainer;
-    [SerializeField] private GameObject _categoryPanelPrefab;      // ★ 分类区块
+    [SerializeField] private GameObject _categoryPanelPrefab;      // 分类区块
     [SerializeField] private GameObject _dressOptionPrefab;
     [SerializeField] private GameObject _colorOptionPrefab;
 
@@ -199,14 +199,14 @@ public class DressUpController : MonoBehaviour
             Destroy(child.gameObject);
         }
 
-        // ★ 为每个 category 创建一个区块
+        // 为每个 category 创建一个区块
         if (tab.categories != null)
         {
             foreach (var cat in tab.categories)
             {
                 if (cat.options == null) continue;
 
-                // ★ 用单个 Prefab 实例化分类区块
+                // 用单个 Prefab 实例化分类区块
                 var categoryBlockGO = Instantiate(_categoryPanelPrefab, _optionsPanelContainer);
                 categoryBlockGO.SetActive(true);
 
@@ -214,7 +214,7 @@ public class DressUpController : MonoBehaviour
                 _selectedStyles.TryGetValue(cat.categoryKey, out string currentStyle);
                 _selectedColors.TryGetValue(cat.categoryKey, out string currentColor);
 
-                // ★ 在区块内找子容器：COLOR 用 ColorOptionContainer，STYLE 用 DressOptionContainer
+                // 在区块内找子容器：COLOR 用 ColorOptionContainer，STYLE 用 DressOptionContainer
                 var dressCatContainer = categoryBlockGO.transform.Find("DressOptionContainer");
                 var colorCatContainer = categoryBlockGO.transform.Find("ColorOptionContainer");
 
@@ -224,13 +224,13 @@ public class DressUpController : MonoBehaviour
                 if (colorCatContainer != null)
                     foreach (Transform child in colorCatContainer) Destroy(child.gameObject);
 
-                // ★ 先构建颜色选择器
+                // 先构建颜色选择器
                 if (colorCatContainer != null)
                 {
                     BuildColorPickerRow(colorCatContainer, cat.categoryKey, currentColor);
                 }
 
-                // ★ 创建当前分类的 dress option 卡片
+                // 创建当前分类的 dress option 卡片
                 if (dressCatContainer != null)
                 {
                     foreach (var option in cat.options)
@@ -314,7 +314,7 @@ public class DressUpController : MonoBehaviour
                     layerImg.sprite = option.previewSprite != null ? option.previewSprite : option.sprite;
                     layerImg.preserveAspect = true;
 
-                    // ★ 应用颜色
+                    // 应用颜色
                     _selectedColors.TryGetValue(catKey, out string colorKey);
                     layerImg.color = FindColor(colorKey);
                     continue;

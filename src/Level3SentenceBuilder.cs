@@ -75,7 +75,7 @@ public class Level3SentenceBuilder : MonoBehaviour
     private static readonly float[] SPEEDS = { 0.5f, 1f, 2f };
     private static int _speedIndex = 1;
 
-    /// <summary>Test hook — display voice feedback via FeedbackPanel.</summary>
+    /// <summary>Shows a voice evaluation on the FeedbackPanel; its confirm advances on a pass.</summary>
     public void ShowVoiceFeedback(string message, bool passed)
     {
         if (_feedbackPanel == null) return;
@@ -437,7 +437,7 @@ public class Level3SentenceBuilder : MonoBehaviour
         target.localPosition = originalPos;
     }
 
-    /// <summary>Called by GameManager to apply verify result, or directly by tests.</summary>
+    /// <summary>Applies a verify result; a listener of OnVerifyResult calls it when it is done.</summary>
     public void CompleteVerify(bool correct)
     {
         if (correct)

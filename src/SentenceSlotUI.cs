@@ -11,13 +11,11 @@ using TMPro;
 /// - 空状态：虚线框，显示序号
 /// - 已填充：显示字符+拼音，高亮
 /// - 点击展开面板：显示词汇信息详情（图文封装）
+/// Slot widget for the sentence builder. Shows an empty state, or a character with pinyin, and an
+/// optional hint panel toggled by the top expand button.
 /// </summary>
 public class SentenceSlotUI : MonoBehaviour
 {
-    /// <summary>
-    /// Slot widget for the sentence builder. Shows an empty state, or a character with pinyin, and
-    /// an optional hint panel toggled by the top expand button.
-    /// </summary>
     [Header("Slot Main")]
     [SerializeField] private TextMeshProUGUI _characterText;
     [SerializeField] private TextMeshProUGUI _pinyinText;

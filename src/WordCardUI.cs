@@ -8,13 +8,11 @@ using TMPro;
 /// <summary>
 /// 单个拼音+词汇卡片的UI
 /// 显示：拼音（上方）+ 汉字（下方）
+/// A selectable candidate card with pinyin above a character, plus the same hint panel as a
+/// sentence slot. It owns the playback speed that all cards and slots share.
 /// </summary>
 public class WordCardUI : MonoBehaviour
 {
-    /// <summary>
-    /// A selectable candidate card with pinyin above a character, plus the same hint panel as a
-    /// sentence slot. It owns the playback speed that all cards and slots share.
-    /// </summary>
     [Header("Main")]
     [SerializeField] private TextMeshProUGUI _pinyinText;
     [SerializeField] private TextMeshProUGUI _characterText;
