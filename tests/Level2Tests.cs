@@ -96,8 +96,11 @@ public class Level2Tests : GameTest
         // The chosen reply stays on screen, and speak and translate act on it, until a click.
         Assert.Equal(("bú shì.", "不是。"), (Text(Line + "/DialogueTextArea/PinyinText"), Text(Line + "/DialogueTextArea/CharText")));
         Assert.True(Active(Line + "/DialogueTextArea"));
+        // An earlier test's request may reach the shared server after this one, so only this
+        // click's requests are searched.
+        int requests = Server.State.TtsRequests.Count;
         Click(Line + "/SpeakButton");
-        EngineHost.RunUntil(() => Server.State.TtsRequests.LastOrDefault()?.Text == "不是。");
+        EngineHost.RunUntil(() => Server.State.TtsRequests.Skip(requests).Any(r => r.Text == "不是。"));
         Click(Line + "/TranslateButton");
         Assert.Equal("No.", Text(Line + "/DialogueTextArea/CharText"));
         Assert.False(Active(Line + "/DialogueTextArea/PinyinText"));
